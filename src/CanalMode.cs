@@ -55,6 +55,7 @@ namespace TunnelheimBuildingFix
         }
 
         internal static bool Selected { get { return selected; } }
+        internal static bool Available { get { return featureEnabled != null && featureEnabled.Value; } }
 
         internal static void Install(BaseUnityPlugin plugin, BaseUnityPlugin tunnel, Harmony h)
         {

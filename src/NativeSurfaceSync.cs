@@ -112,6 +112,34 @@ internal static partial class NativeSurfaceSync
         finally{end.Invoke(null,null);}Log.LogInfo("ACCEPTED native surface hmap="+__state.Hmap.transform.position+" records="+ops+" columns="+batches.Count+"; existing upstream replay/snapshot format");
     }
     /// <summary>
+    /// Reads the state a native edit of this compiler's heightmap must reconcile: one cell per 0.5 m
+    /// vertex of that heightmap within the op radius that lies in loaded voxel ground, and the
+    /// column record of every 16 m column a cell lies in. A place whose record is not settled throws,
+    /// so the native edit is skipped.
+    /// </summary>
+    private static CaptureState CaptureCore(TerrainComp compiler,Vector3 pos,TerrainOp.Settings settings)
+    {
+        var hmap=(Heightmap)hmapField!.GetValue(compiler)!;if(hmap==null)throw new Exception("Terrain compiler has no heightmap");
+        var state=new CaptureState{Hmap=hmap,Hoe=HoeMode.IsAccepted(settings),Modifier=settings,Position=pos};float radius=settings.GetRadius();
+        for(int X=Mathf.FloorToInt((pos.x-radius)*2f);X<=Mathf.CeilToInt((pos.x+radius)*2f);X++)for(int Z=Mathf.FloorToInt((pos.z-radius)*2f);Z<=Mathf.CeilToInt((pos.z+radius)*2f);Z++)
+        {
+            float x=X*.5f,z=Z*.5f;if((x-pos.x)*(x-pos.x)+(z-pos.z)*(z-pos.z)>radius*radius||Heightmap.FindHeightmap(new Vector3(x,pos.y,z))!=hmap)continue;
+            var at=new Vector3(x,pos.y,z);var col=new Vector2Int(Mathf.FloorToInt(x/16f),Mathf.FloorToInt(z/16f));bool loaded=(bool)isColumn!.Invoke(null,[x,z])!;object? record=primary!.Invoke(null,[col]);
+            if(!SurfaceReadinessPolicy.CanReconcile((bool)saved!.Invoke(null,[at])!,loaded,record!=null&&Flag(record,"IsPending"),record!=null&&Flag(record,"IsValid"),record!=null&&Flag(record,"Unreadable"),record!=null&&Flag(record,"Built")))throw new Exception("Tunnel record at "+col+" is not ready");
+            // Natural ground has no voxel surface to follow; the native edit stands alone there.
+            if(!loaded)continue;
+            object?[] args={at,Vector3.zero,Vector3.zero};if(!(bool)top!.Invoke(null,args)!)throw new Exception("Cannot identify voxel surface");
+            float native=(float)sample!.Invoke(null,[hmap,x,z])!;state.Cells.Add(new Cell{X=X,Z=Z,Native=native,Top=((Vector3)args[1]!).y,Paint=hmap.GetPaintMask(new Vector3(x,native,z))});
+            if(!state.Records.ContainsKey(col))state.Records.Add(col,sync!.Invoke(null,[col])!);
+        }
+        return state;
+    }
+    private static bool Flag(object record,string name)=>(bool)AccessTools.Property(record.GetType(),name).GetValue(record)!;
+    /// <summary>
+    /// A hit no more than 0.75 m below the voxel top surface at that point is exterior.
+    /// </summary>
+    internal static bool IsExterior(Vector3 point){object?[] args={point,Vector3.zero,Vector3.zero};return (bool)top!.Invoke(null,args)!&&AcceptedSurfacePlan.Exterior(point.y,((Vector3)args[1]!).y);}
+    /// <summary>
     /// Every loaded heightmap within radius plus 2 m must be initialized, and CaptureCore must
     /// succeed, so the hoe throws before any terrain changes. Captured results are discarded.
     /// </summary>

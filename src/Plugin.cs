@@ -26,7 +26,7 @@ public sealed class Plugin : BaseUnityPlugin
             CanalMode.Install(this,dependency.Instance,harmony);
             Logger.LogInfo("Local excavation toggle and dry tunnel water-ray correction installed; native placement validation retained.");
         }
-        catch(Exception ex){harmony.UnpatchSelf();foreach(ExcavationMode old in GetComponents<ExcavationMode>())Destroy(old);foreach(CanalMode old in GetComponents<CanalMode>())Destroy(old);foreach(RoutePlanner old in GetComponents<RoutePlanner>())Destroy(old);Logger.LogError("Companion disabled after incompatible hooks; upstream Tunnelheim remains active. F4/Canal controls disabled: "+ex);}
+        catch(Exception ex){harmony.UnpatchAll(Id);foreach(ExcavationMode old in GetComponents<ExcavationMode>())Destroy(old);foreach(CanalMode old in GetComponents<CanalMode>())Destroy(old);foreach(RoutePlanner old in GetComponents<RoutePlanner>())Destroy(old);Logger.LogError("Companion disabled after incompatible hooks; upstream Tunnelheim remains active. F4/Canal controls disabled: "+ex);}
     }
-    private void OnDestroy(){harmony?.UnpatchSelf();}
+    private void OnDestroy(){harmony?.UnpatchAll(Id);}
 }

@@ -45,6 +45,11 @@ namespace TunnelheimBuildingFix {
     }
     static double TotalLength(RoutePoint[] p){double t=0;for(int i=1;i<p.Length;i++)t+=RoutePoint.Distance(p[i-1],p[i]);return t;}
   }
+  public enum SceneryClearState { Preparing, Waiting, Completed, Stopped, Faulted }
+  public enum SceneryReceipt { Pending, Persisted, Uncertain }
+  public interface ISceneryClearance {
+    ScenerySnapshot Read(string id); string Revalidate(ScenerySnapshot snapshot); void SubmitNoDrops(ScenerySnapshot snapshot); SceneryReceipt VerifyPersistentRemoval(string id);
+  }
   public sealed class SceneryClearanceStep {
     readonly ISceneryClearance adapter; readonly string id; int receiptPolls;
     public SceneryClearState State { get; private set; } public bool SubmissionEntered { get; private set; } public string Reason { get; private set; } = "";

@@ -5,15 +5,8 @@ namespace TunnelheimBuildingFix
    public enum UltraLazyApplyResult { Accepted=0, RejectedBeforeMutation=1, Uncertain=2, NoDensityChange=3 }
    public enum UltraLazyReceipt { Pending=0, Saved=1, Rejected=2, Uncertain=3 }
    public enum UltraLazyState { Preparing, AwaitingConfirmation, Running, WaitingForTerrain, Paused,
-      Stopped, Completed, Faulted }
-   public struct UltraLazyCut
-   {
-      public readonly RoutePoint Point;
-      public readonly double Before, Y, Radius;
-      public readonly int Section, Node;
-      public UltraLazyCut(RoutePoint p,double before,double y,double radius,int section,int node)
-      { Point=p;Before=before;Y=y;Radius=radius;Section=section;Node=node; }
-   }
+      Stopped, Completed, Faulted, WaitingForScenery }
+   public enum UltraLazySceneryResult { None, Submitted, Rejected, Uncertain }
    /// <summary>
    /// Each call may be slow or reach into the world, so the job rechecks the context after every
    /// call before acting on its result.
@@ -30,27 +23,14 @@ namespace TunnelheimBuildingFix
       UltraLazyApplyResult ApplyFreeCut(UltraLazyCut cut,out string reason);
       UltraLazyReceipt VerifySaved(UltraLazyCut cut);
    }
-   public sealed class UltraLazyConfirmation
+   /// <summary>
+   /// Removes scenery that overlaps a cut before the cut itself; the job polls the removal like a
+   /// saved cut.
+   /// </summary>
+   public interface IUltraLazySceneryExecutor
    {
-      /// <summary>
-      /// Holds one built plan and a copy of its context for 60 seconds; Confirm consumes it whether
-      /// or not it succeeds.
-      /// </summary>
-      private UltraLazyPlan plan; private UltraLazyContext context; private double expires;
-      public bool Pending { get { return plan!=null; } }
-      public void Request(UltraLazyPlan p,UltraLazyContext c,double now)
-      { if (!p.Built || !RouteMath.Finite(now)) throw new ArgumentException("Preview must finish before confirmation."); plan=p;context=c.Copy();expires=now+60; }
-      public void Cancel() { plan=null;context=null; }
-      public UltraLazyJob Confirm(IUltraLazyExecutor executor,double now,int maxCuts=UltraLazyJob.MaxCutsPerJob,int maxNodeCuts=UltraLazyJob.MaxCutsPerNode)
-      { UltraLazyPlan p=plan;UltraLazyContext c=context;Cancel();
-        // now below expires - 60 means the clock went backwards since Request, which is refused
-        // like an expired confirmation.
-        if (p==null||c==null||!RouteMath.Finite(now)||now>expires||now<expires-60) throw new InvalidOperationException("Confirmation expired or absent.");
-        if (maxCuts<1||maxCuts>UltraLazyJob.MaxCutsPerJob||maxNodeCuts<1||maxNodeCuts>UltraLazyJob.MaxCutsPerNode) throw new ArgumentOutOfRangeException("Operation budget cannot exceed hard ceiling.");
-        if (!executor.FreeNoDropsPolicy) throw new InvalidOperationException("The explicit free/no-drops operation policy is unavailable.");
-        string rejection=executor.Context().Rejection(c); if (rejection.Length>0) throw new InvalidOperationException(rejection);
-        return new UltraLazyJob(p,c,executor,maxCuts,maxNodeCuts);
-      }
+      UltraLazySceneryResult PrepareScenery(UltraLazyCut cut,out string reason);
+      UltraLazyReceipt VerifyScenery(out string reason);
    }
    public sealed class UltraLazyJob
    {
@@ -73,14 +53,17 @@ namespace TunnelheimBuildingFix
       public int AcceptedCuts { get; private set; }
       public int VerifiedCuts { get; private set; }
       public bool UnverifiedCut { get; private set; }
+      public int VerifiedScenery { get; private set; }
+      public bool UnverifiedScenery { get; private set; }
       public int VisitedNodes { get; private set; }
       public int ResidualNodes { get; private set; }
       public RoutePoint? NextWorkPoint { get; private set; }
       public double NextWorkHeight { get; private set; }
       /// <summary>
-      /// Once a cut is unverified or the budget is spent, a paused job stays paused for good.
+      /// Once a cut or scenery removal is unverified or the budget is spent, a paused job stays
+      /// paused for good.
       /// </summary>
-      public bool CanContinue { get { return State==UltraLazyState.Paused && !UnverifiedCut && !budgetExhausted; } }
+      public bool CanContinue { get { return State==UltraLazyState.Paused && !UnverifiedCut && !UnverifiedScenery && !budgetExhausted; } }
 
       // This deliberately explicit restart is the only path from the exception-
       // safe Pause state back to Running. It rechecks the exact same world/frame
@@ -105,7 +88,7 @@ namespace TunnelheimBuildingFix
             double y,r;
             // If no cut is needed here, reason stays as the empty context rejection and the job
             // resumes without calling CheckCut.
-            if (plan.Surface.TryCut(p.X,p.Z,before,plan.Size,out y,out r))
+            if (plan.TryCut(p.X,p.Z,before,out y,out r))
                reason=executor.CheckCut(new UltraLazyCut(p,before,y,r,section,plan.Node(section,offset)));
             // The executor calls may stop or fault this job, so the state is checked again before
             // it is changed.
@@ -141,7 +124,7 @@ namespace TunnelheimBuildingFix
       private void Fault(string reason) { State=UltraLazyState.Faulted;Reason=reason+" Preserve evidence; do not retry an uncertain mutation."; }
       private bool CheckContext()
       {
-         if (State!=UltraLazyState.Running && State!=UltraLazyState.WaitingForTerrain) return false;
+         if (State!=UltraLazyState.Running && State!=UltraLazyState.WaitingForTerrain && State!=UltraLazyState.WaitingForScenery) return false;
          if (!executor.FreeNoDropsPolicy) { Stop("Free/no-drops execution policy unavailable."); return false; }
          string actual=executor.Context().Rejection(expected);
          if (actual.Length>0) { Stop(actual); return false; }
@@ -155,13 +138,28 @@ namespace TunnelheimBuildingFix
       { offset++;VisitedNodes++;nodeCuts=0;NextWorkPoint=null; }
       public void Tick()
       {
-         if (State!=UltraLazyState.Running && State!=UltraLazyState.WaitingForTerrain) return;
+         if (State!=UltraLazyState.Running && State!=UltraLazyState.WaitingForTerrain && State!=UltraLazyState.WaitingForScenery) return;
          try
          {
             double now=executor.Seconds;
             if (!RouteMath.Finite(now) || now<lastTime) { Fault("Invalid scheduler clock."); return; }
             lastTime=now;
             if (!CheckContext() || now<next) return;
+            if (State==UltraLazyState.WaitingForScenery)
+            {
+               // Polled like a saved cut; once the removal is saved, the same sample is probed again.
+               string detail;
+               UltraLazyReceipt removal=((IUltraLazySceneryExecutor)executor).VerifyScenery(out detail);
+               if (!CheckContext()) return;
+               if (removal==UltraLazyReceipt.Pending)
+               {
+                  if (now>=receiptDeadline) Fault("Timed out verifying scenery removal.");
+                  else next=now+Interval;
+                  return;
+               }
+               if (removal!=UltraLazyReceipt.Saved) { Fault("Scenery removal was not verifiably saved. "+detail); return; }
+               UnverifiedScenery=false;VerifiedScenery++;State=UltraLazyState.Running;
+            }
             if (State==UltraLazyState.WaitingForTerrain)
             {
                // Polled at most every Interval; still pending at ReceiptTimeout after submission
@@ -209,7 +207,7 @@ namespace TunnelheimBuildingFix
                double y,r;
                // A sample that no longer needs a cut is passed over and the next one is probed in
                // the same tick.
-               if (!plan.Surface.TryCut(p.X,p.Z,current,plan.Size,out y,out r)) { AdvanceNode();continue; }
+               if (!plan.TryCut(p.X,p.Z,current,out y,out r)) { AdvanceNode();continue; }
                // Reaching either limit pauses the job for good, as CanContinue is then false; the
                // limits are never reset.
                if (AcceptedCuts>=cutLimit || nodeCuts>=nodeLimit)
@@ -218,6 +216,17 @@ namespace TunnelheimBuildingFix
                string rejection=executor.CheckCut(cut);
                if (!CheckContext()) return;
                if (rejection.Length>0) { Pause(rejection);return; }
+               // Overlapping scenery is removed and verified before the cut is applied.
+               if (executor is IUltraLazySceneryExecutor scenery)
+               {
+                  string cleared;
+                  UltraLazySceneryResult removal=scenery.PrepareScenery(cut,out cleared);
+                  if (!CheckContext()) return;
+                  if (removal==UltraLazySceneryResult.Rejected) { Pause(cleared);return; }
+                  if (removal==UltraLazySceneryResult.Submitted)
+                  { UnverifiedScenery=true;State=UltraLazyState.WaitingForScenery;Reason=cleared;next=executor.Seconds+Interval;receiptDeadline=executor.Seconds+ReceiptTimeout;return; }
+                  if (removal!=UltraLazySceneryResult.None) { UnverifiedScenery=true;Fault(cleared);return; }
+               }
                // Marked unverified before the apply call, so an exception thrown from it leaves
                // the cut recorded as uncertain.
                pending=cut;UnverifiedCut=true;
