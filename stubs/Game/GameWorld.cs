@@ -132,15 +132,6 @@ public static class GameWorld
         return new Vector3(x, float.IsNegativeInfinity(y) ? WorldGenerator.GetHeight(x, z) : y, z);
     }
 
-    // Puts the camera at the local player's eye, looking at target.
-    public static void Aim(Vector3 target)
-    {
-        var cam = Camera.main; var p = Player.m_localPlayer;
-        if (cam == null || p == null) return;
-        cam.transform.position = p.GetEyePoint();
-        cam.transform.LookAt(target);
-    }
-
     private static GameObject Template(string name, string layer)
     {
         var go = new GameObject(name);

@@ -7,7 +7,7 @@ public interface IDestructible { void Damage(HitData hit); }
 
 public class HitData
 {
-    public struct DamageTypes { public float m_damage, m_pickaxe, m_chop; }
+    public struct DamageTypes { public float m_damage, m_pickaxe; }
     public DamageTypes m_damage;
     public Vector3 m_point, m_dir;
     public bool m_ranged;
@@ -37,7 +37,6 @@ public class ItemDrop : MonoBehaviour
         public SharedData m_shared = new SharedData();
         public GameObject m_dropPrefab;
         public float m_durability = 100f;
-        public int m_stack = 1;
     }
     public ItemData m_itemData = new ItemData();
 }

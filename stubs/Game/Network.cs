@@ -29,8 +29,6 @@ public static class Utils
 public class ZPackage
 {
     private readonly System.IO.MemoryStream m_stream = new System.IO.MemoryStream();
-    public ZPackage() { }
-    public ZPackage(byte[] data) { m_stream.Write(data, 0, data.Length); m_stream.Position = 0; }
     public void Write(int value) { m_stream.Write(System.BitConverter.GetBytes(value), 0, 4); }
     public int ReadInt()
     {
@@ -40,16 +38,13 @@ public class ZPackage
     }
     public int GetPos() { return (int)m_stream.Position; }
     public void SetPos(int pos) { m_stream.Position = pos; }
-    public byte[] GetArray() { return m_stream.ToArray(); }
 }
 
 public struct ZDOID : System.IEquatable<ZDOID>
 {
-    public static readonly ZDOID None = new ZDOID(0, 0);
     public readonly long UserID;
     public readonly uint ID;
     public ZDOID(long user, uint id) { UserID = user; ID = id; }
-    public bool IsNone() { return UserID == 0 && ID == 0; }
     public bool Equals(ZDOID other) { return UserID == other.UserID && ID == other.ID; }
     public override bool Equals(object obj) { return obj is ZDOID o && Equals(o); }
     public override int GetHashCode() { return UserID.GetHashCode() ^ (int)ID * 397; }
@@ -63,11 +58,9 @@ public class ZDO
     public ZDOID m_uid;
     public int m_prefab;
     public long m_owner;
-    public Vector3 m_position;
     internal bool m_valid = true;
     private readonly Dictionary<int, byte[]> m_byteArrays = new Dictionary<int, byte[]>();
     public int GetPrefab() { return m_prefab; }
-    public long GetOwner() { return m_owner; }
     public bool IsOwner() { return ZDOMan.instance != null && m_owner == ZDOMan.instance.m_sessionID; }
     public bool IsValid() { return m_valid; }
     public void Set(int hash, byte[] value) { m_byteArrays[hash] = value; }
@@ -83,9 +76,9 @@ public class ZDOMan
     // Tombstones of destroyed objects: id -> frame of removal.
     public Dictionary<ZDOID, long> m_deadZDOs = new Dictionary<ZDOID, long>();
     public ZDOMan(long sessionID) { m_sessionID = sessionID; instance = this; }
-    public ZDO CreateNewZDO(Vector3 position, int prefab)
+    public ZDO CreateNewZDO(int prefab)
     {
-        var zdo = new ZDO { m_uid = new ZDOID(m_sessionID, m_nextUid++), m_prefab = prefab, m_owner = m_sessionID, m_position = position };
+        var zdo = new ZDO { m_uid = new ZDOID(m_sessionID, m_nextUid++), m_prefab = prefab, m_owner = m_sessionID };
         m_objectsByID.Add(zdo.m_uid, zdo);
         return zdo;
     }
@@ -105,7 +98,7 @@ public class ZNetView : MonoBehaviour
     private void Awake()
     {
         if (!gameObject.activeInHierarchy || m_zdo != null || ZDOMan.instance == null) return;
-        m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, Utils.GetPrefabName(gameObject.name).GetStableHashCode());
+        m_zdo = ZDOMan.instance.CreateNewZDO(Utils.GetPrefabName(gameObject.name).GetStableHashCode());
     }
     public bool IsValid() { return m_zdo != null && m_zdo.IsValid(); }
     public bool IsOwner() { return IsValid() && m_zdo.IsOwner(); }

@@ -40,7 +40,6 @@ public class Humanoid : Character
         if (item == null || !m_inventory.Contains(item)) return false;
         m_rightItem = item; return true;
     }
-    public ItemDrop.ItemData FindItem(string name) { return m_inventory.Find(i => i.m_shared.m_name == name || (i.m_dropPrefab != null && i.m_dropPrefab.name == name)); }
 
     // A pickaxe swing, resolved at once: the hit collider's IDestructible takes the hit, terrain gets the weapon's effect.
     [MethodImpl(MethodImplOptions.NoInlining)]

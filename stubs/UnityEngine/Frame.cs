@@ -25,13 +25,13 @@ namespace UnityEngine
             GUI.RunPasses();
         }
 
+        // The clock keeps running across a reset, as a process's clock does across world loads.
         public static void Reset()
         {
             foreach (var o in Object.live.Values.OrderBy(o => o.GetInstanceID()).ToArray())
                 if (o is GameObject g && g.transform.parent == null) Object.Destroy(g);
             foreach (var o in Object.live.Values.ToArray()) Object.Destroy(o);
             Lifecycle.behaviours.Clear(); Lifecycle.coroutines.Clear(); Physics.colliders.Clear(); Camera.all.Clear();
-            Time.frameCount = 0;
             Input.Clear(); GUI.Clear();
         }
     }
