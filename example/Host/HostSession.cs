@@ -55,7 +55,7 @@ public sealed class HostSession
             case "quit": return false;
             case "frame": Frames(a.Length > 1 ? int.Parse(a[1]) : 1); break;
             case "wait": Frames((int)Math.Round(F(a[1]) * 60)); break;
-            case "key": Input.Press(Key(a[1])); Frames(1); break;
+            case "key": Press(Key(a[1])); break;
             case "hold": Input.Hold(Key(a[1])); Frames(1); break;
             case "release": Input.Release(Key(a[1])); Frames(1); break;
             case "click": GUI.QueueClick(rest); Frames(1); break;
@@ -76,6 +76,9 @@ public sealed class HostSession
         }
         return true;
     }
+
+    // A press made while the key is still down from the last frame waits a frame (Input.Press).
+    static void Press(KeyCode key) { Input.Press(key); Frames(1); if (!Input.GetKeyDown(key)) Frames(1); }
 
     static KeyCode Key(string name) => (KeyCode)Enum.Parse(typeof(KeyCode), name, true);
 
