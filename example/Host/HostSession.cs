@@ -55,7 +55,8 @@ public sealed class HostSession
             case "quit": return false;
             case "frame": Frames(a.Length > 1 ? int.Parse(a[1]) : 1); break;
             case "wait": Frames((int)Math.Round(F(a[1]) * 60)); break;
-            case "key": Input.Press(Key(a[1])); Frames(1); break;
+            // A key still down from the last command is released first, so this press goes down in the next frame.
+            case "key": if (Input.GetKey(Key(a[1]))) Frames(1); Input.Press(Key(a[1])); Frames(1); break;
             case "hold": Input.Hold(Key(a[1])); Frames(1); break;
             case "release": Input.Release(Key(a[1])); Frames(1); break;
             case "click": GUI.QueueClick(rest); Frames(1); break;
