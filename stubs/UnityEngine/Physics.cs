@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine (UnityEngine.CoreModule): colliders (box, sphere, capsule, mesh as a box, height field), Physics queries, RaycastHit, LayerMask, Rigidbody.
+// Stand-in for the Unity engine (UnityEngine.CoreModule): colliders (box, sphere, capsule, height field), Physics queries, RaycastHit, LayerMask.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -20,17 +20,6 @@ namespace UnityEngine
     }
 
     public partial class BoxCollider : Collider
-    {
-        public Vector3 center { get; set; }
-        public Vector3 size { get; set; } = Vector3.one;
-        internal override Bounds GetBounds() => new Bounds(transform.TransformPoint(center), Shape.Abs(size));
-        internal override bool Ray(Vector3 o, Vector3 d, float max, out float t, out Vector3 n) => Shape.RayBox(bounds, o, d, max, out t, out n);
-        internal override bool HitsSphere(Vector3 c, float r) => (bounds.ClosestPoint(c) - c).sqrMagnitude <= r * r;
-        internal override bool HitsBox(Vector3 c, Vector3 half) => bounds.Intersects(new Bounds(c, half * 2f));
-    }
-
-    // Answers queries as the box center/size (its mesh's bounds, set by whoever builds it).
-    public partial class MeshCollider : Collider
     {
         public Vector3 center { get; set; }
         public Vector3 size { get; set; } = Vector3.one;
@@ -159,8 +148,6 @@ namespace UnityEngine
         });
         internal override bool HitsBox(Vector3 c, Vector3 half) => Height != null && Touches(c.x, c.z, half.x, half.z, (x, z) => c.y - half.y);
     }
-
-    public partial class Rigidbody : Component { }
 
     public partial struct RaycastHit
     {

@@ -43,7 +43,6 @@ namespace UnityEngine
         }
     }
     public partial class MeshRenderer : Renderer { }
-    public partial class ParticleSystemRenderer : Renderer { }
 
     public partial class LineRenderer : Renderer
     {
@@ -58,10 +57,6 @@ namespace UnityEngine
         public Vector3 GetPosition(int index) => positions[index];
         internal override void ResetClone() => positions = (Vector3[])positions.Clone();
     }
-
-    public partial class MeshFilter : Component { }
-    public partial class LODGroup : Component { }
-    public partial class ParticleSystem : Component { }
 
     public partial class Shader : Object
     {
