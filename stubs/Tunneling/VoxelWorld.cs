@@ -248,6 +248,8 @@ namespace ValheimTunneling
                     float x = op.Center.x + a * step, z = op.Center.z + b * step;
                     var col = ColumnOf(x, z);
                     if (hit.Contains(col) || (only.HasValue && only.Value != col)) continue;
+                    // The lowest point of the carve over (x, z) first: a thin cap lies between the lattice points.
+                    if (op.SpanAt(x, z, out float low, out _) && SampleDensity(new Vector3(x, low + 0.001f, z)) > 0f) { hit.Add(col); continue; }
                     for (int c = -n; c <= n; c++)
                     {
                         var p = new Vector3(x, op.Center.y + c * step, z);
