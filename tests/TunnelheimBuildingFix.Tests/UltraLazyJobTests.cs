@@ -7,9 +7,10 @@ namespace TunnelheimBuildingFix.Tests;
 public class UltraLazyJobTests
 {
     /// <summary>A terrain that lowers to each cut's bottom; receipts and scenery answers are set by the test.</summary>
-    sealed class Executor : IUltraLazyExecutor, IUltraLazySceneryExecutor
+    internal sealed class Executor : IUltraLazyExecutor, IUltraLazySceneryExecutor
     {
         public double Now;
+        public bool Free = true;
         public readonly Dictionary<(double, double), double> Ground = new();
         public string Rejection = "";
         public UltraLazyReceipt Receipt = UltraLazyReceipt.Saved;
@@ -17,7 +18,7 @@ public class UltraLazyJobTests
         public UltraLazyReceipt SceneryReceipt = UltraLazyReceipt.Saved;
         public int Applied, Probed;
         public readonly UltraLazyContext Live = new() { Session = "s", GuideToken = "g", Alive = true, ExcavationOn = true, CanalSelected = true, Focused = true, StopControlAvailable = true, Authority = true, Ready = true };
-        public bool FreeNoDropsPolicy => true;
+        public bool FreeNoDropsPolicy => Free;
         public UltraLazyContext Context() => Live;
         public double Seconds => Now;
         public double ReadSurface(RoutePoint p) => Ground.TryGetValue((p.X, p.Z), out var h) ? h : 34;
@@ -42,22 +43,17 @@ public class UltraLazyJobTests
     static void Tick(UltraLazyJob job, Executor e, int times = 1) { for (int i = 0; i < times; i++) { e.Now += UltraLazyJob.Interval; job.Tick(); } }
 
     [Fact]
-    public void ConfirmationExpiresAndKeepsTheBudgetCeiling()
+    public void ConfirmationNeedsABuiltPlanAndTheSameContext()
     {
         var e = new Executor();
-        var surface = RouteCoreTests.Surface(new RouteSettings { BottomWidth = 4, BankRun = 3, CornerRadius = 6 });
-        var plan = new UltraLazyPlan(surface, 6);
+        var plan = new UltraLazyPlan(RouteCoreTests.Surface(new RouteSettings { BottomWidth = 4, BankRun = 3, CornerRadius = 6 }), 6);
         var confirmation = new UltraLazyConfirmation();
         Assert.Throws<ArgumentException>(() => confirmation.Request(plan, e.Live, 0));
         while (!plan.Built) plan.BuildStep(64);
         confirmation.Request(plan, e.Live, 0);
-        Assert.Throws<InvalidOperationException>(() => confirmation.Confirm(e, 61));
-        Assert.False(confirmation.Pending);
-        confirmation.Request(plan, e.Live, 0);
-        Assert.Throws<ArgumentOutOfRangeException>(() => confirmation.Confirm(e, 1, 20001));
-        confirmation.Request(plan, e.Live, 0);
         e.Live.Session = "other";
         Assert.Equal("Player/world session changed.", Assert.Throws<InvalidOperationException>(() => confirmation.Confirm(e, 1)).Message);
+        Assert.False(confirmation.Pending);
     }
 
     [Fact]

@@ -166,18 +166,6 @@ public class UltraLazyTests
         Assert.Equal("Player/world session changed.", empty.Rejection(empty.Copy()));
     }
 
-    sealed class Executor : IUltraLazyExecutor
-    {
-        public bool Free = true;
-        public bool FreeNoDropsPolicy => Free;
-        public UltraLazyContext Context() => Live();
-        public double Seconds => 0;
-        public double ReadSurface(RoutePoint point) => 34;
-        public string CheckCut(UltraLazyCut cut) => "";
-        public UltraLazyApplyResult ApplyFreeCut(UltraLazyCut cut, out string reason) { reason = ""; return UltraLazyApplyResult.Accepted; }
-        public UltraLazyReceipt VerifySaved(UltraLazyCut cut) => UltraLazyReceipt.Saved;
-    }
-
     static UltraLazyPlan Plan(RouteSurface s, double size = 6)
     {
         var plan = new UltraLazyPlan(s, size);
@@ -196,7 +184,7 @@ public class UltraLazyTests
     {
         var confirmation = new UltraLazyConfirmation();
         confirmation.Request(Plan(RouteCoreTests.Surface(new RouteSettings { BottomWidth = 4, BankRun = 3, CornerRadius = 6 })), Live(), 100);
-        var e = new Executor { Free = free };
+        var e = new UltraLazyJobTests.Executor { Free = free };
         if (error == null) Assert.Equal(UltraLazyState.Running, confirmation.Confirm(e, now, cuts, nodeCuts).State);
         else Assert.Throws(error, () => confirmation.Confirm(e, now, cuts, nodeCuts));
         Assert.False(confirmation.Pending);
