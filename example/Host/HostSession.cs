@@ -29,11 +29,7 @@ public sealed class HostSession
     static float F(string s) => float.Parse(s, Inv);
 
     // The ground (topmost terrain or voxel surface) at x,z.
-    public static Vector3 Ground(float x, float z)
-    {
-        var hits = Physics.RaycastAll(new Vector3(x, 500f, z), Vector3.down, 1000f, LayerMask.GetMask("terrain"));
-        return new Vector3(x, hits.Length == 0 ? float.NaN : hits.Max(h => h.point.y), z);
-    }
+    public static Vector3 Ground(float x, float z) => GameWorld.Ground(x, z);
 
     public void Aim(Vector3 point)
     {
@@ -70,7 +66,7 @@ public sealed class HostSession
             case "swing": Swing(F(a[1]), F(a[2]), a.Length > 3 ? F(a[3]) : null); break;
             case "place": Place(a[1], F(a[2]), F(a[3])); break;
             case "chat": Chat.instance.SendText(rest); Frames(1); break;
-            case "spawn": System.Console.WriteLine("Spawned " + ZNetScene.instance.SpawnPrefab(a[1], Ground(F(a[2]), F(a[3]))).name); Frames(1); break;
+            case "spawn": var spawned = ZNetScene.instance.SpawnPrefab(a[1], Ground(F(a[2]), F(a[3]))); System.Console.WriteLine(spawned != null ? "Spawned " + spawned.name : "Unknown prefab " + a[1]); Frames(1); break;
             case "height": Height(F(a[1]), F(a[2])); break;
             case "config": Config(a[1], a[2], a[3]); Frames(1); break;
             default: System.Console.WriteLine("Unknown command: " + a[0]); break;
