@@ -30,11 +30,7 @@ namespace BepInEx.Configuration
             return entry;
         }
 
-        public ConfigEntryBase this[string section, string key]
-            => Find(section, key) ?? throw new KeyNotFoundException("No config entry [" + section + "] " + key);
-
         public bool TryGetEntry(string section, string key, out ConfigEntryBase entry) => (entry = Find(section, key)) != null;
-        public bool TryGetEntry<T>(string section, string key, out ConfigEntry<T> entry) => (entry = Find(section, key) as ConfigEntry<T>) != null;
 
         ConfigEntryBase Find(string section, string key) => entries.FirstOrDefault(e => e.Section == section && e.Key == key);
 
@@ -137,7 +133,6 @@ namespace BepInEx.Configuration
         { MainKey = mainKey; this.modifiers = modifiers ?? Array.Empty<KeyCode>(); }
 
         public bool IsDown() => MainKey != KeyCode.None && Input.GetKeyDown(MainKey) && Modifiers.All(Input.GetKey);
-        public bool IsPressed() => MainKey != KeyCode.None && Input.GetKey(MainKey) && Modifiers.All(Input.GetKey);
 
         // "F4", or with modifiers "F4 + LeftControl"; Parse reads the same form.
         public override string ToString() => string.Join(" + ", new[] { MainKey }.Concat(Modifiers));

@@ -23,7 +23,6 @@ namespace BepInEx
     {
         public string DependencyGUID { get; }
         public Version MinimumVersion { get; }
-        public BepInDependency(string DependencyGUID) : this(DependencyGUID, "0.0.0") { }
         public BepInDependency(string DependencyGUID, string MinimumDependencyVersion)
         { this.DependencyGUID = DependencyGUID; MinimumVersion = Version.Parse(MinimumDependencyVersion); }
     }
@@ -32,7 +31,6 @@ namespace BepInEx
     {
         public BepInPlugin Metadata { get; internal set; }
         public BaseUnityPlugin Instance { get; internal set; }
-        public override string ToString() => Metadata.Name + " " + Metadata.Version;
     }
 
     public static class Paths

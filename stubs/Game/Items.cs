@@ -97,7 +97,6 @@ public class Destructible : MonoBehaviour, IDestructible
     }
 }
 
-public class Pickable : MonoBehaviour { }
 public class TreeBase : MonoBehaviour { }
 public class TreeLog : MonoBehaviour { }
 public class Ship : MonoBehaviour { }

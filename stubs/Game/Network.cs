@@ -48,8 +48,6 @@ public struct ZDOID : System.IEquatable<ZDOID>
     public bool Equals(ZDOID other) { return UserID == other.UserID && ID == other.ID; }
     public override bool Equals(object obj) { return obj is ZDOID o && Equals(o); }
     public override int GetHashCode() { return UserID.GetHashCode() ^ (int)ID * 397; }
-    public static bool operator ==(ZDOID a, ZDOID b) { return a.Equals(b); }
-    public static bool operator !=(ZDOID a, ZDOID b) { return !a.Equals(b); }
     public override string ToString() { return UserID + ":" + ID; }
 }
 

@@ -5,7 +5,7 @@ using UnityEngine;
 
 public class MessageHud : MonoBehaviour
 {
-    public enum MessageType { TopLeft = 1, Center = 2 }
+    public enum MessageType { Center = 2 }
     public static MessageHud instance;
     private void Awake() { instance = this; }
     private void OnDestroy() { if (instance == this) instance = null; }

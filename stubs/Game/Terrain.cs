@@ -165,7 +165,7 @@ public class TerrainComp : MonoBehaviour
 
 public class TerrainOp : MonoBehaviour
 {
-    public enum PaintType { Dirt, Cultivate, Paved, Reset }
+    public enum PaintType { Dirt, Cultivate, Paved }
 
     [System.Serializable]
     public class Settings

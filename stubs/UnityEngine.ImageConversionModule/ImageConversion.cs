@@ -16,7 +16,6 @@ namespace UnityEngine
             if (width <= 0 || height <= 0) return false;
             return tex.Reinitialize(width, height);
         }
-        public static bool LoadImage(Texture2D tex, byte[] data) => LoadImage(tex, data, false);
 
         static int BigEndian(byte[] d, int at) => d[at] << 24 | d[at + 1] << 16 | d[at + 2] << 8 | d[at + 3];
     }

@@ -40,8 +40,6 @@ namespace UnityEngine
     {
         public static int frameCount { get; internal set; }
         public static float realtimeSinceStartup => frameCount / 60f;
-        public static float time => frameCount / 60f;
-        public static float deltaTime => 1f / 60f;
     }
 
     public static partial class Application
@@ -95,7 +93,6 @@ namespace UnityEngine
         public static bool GetKeyUp(KeyCode key) => before.Contains(key) && !now.Contains(key);
         public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
     }
 }
 
@@ -103,6 +100,5 @@ namespace UnityEngine.SceneManagement
 {
     public static partial class SceneManager
     {
-        public static int sceneCount => 1;
     }
 }

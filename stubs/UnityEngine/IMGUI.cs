@@ -8,7 +8,6 @@ namespace UnityEngine
     public partial class GUIContent
     {
         public string text = "";
-        public GUIContent() { }
         public GUIContent(string text) { this.text = text ?? ""; }
     }
 
@@ -226,11 +225,9 @@ namespace UnityEngine
             Next(null, null, 0, g.horizontal ? g.cursor : g.width, g.height ?? (g.horizontal ? g.extent : g.cursor));
         }
 
-        public static GUILayoutOption Width(float width) => new GUILayoutOption(false, width);
         public static GUILayoutOption Height(float height) => new GUILayoutOption(true, height);
         public static void Label(string text, params GUILayoutOption[] options) => Label(text, GUI.skin.label, options);
         public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) { Next(style, options, 22); GUI.Record("label: " + text); }
-        public static bool Button(string text, params GUILayoutOption[] options) => Button(text, GUI.skin.button, options);
         public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options) { Next(style, options, 24); return GUI.ButtonLogic(text ?? ""); }
         public static float HorizontalSlider(float value, float leftValue, float rightValue, params GUILayoutOption[] options)
             => HorizontalSlider(value, leftValue, rightValue, GUI.skin.horizontalSlider, GUI.skin.horizontalSliderThumb, options);

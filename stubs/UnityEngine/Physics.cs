@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine (UnityEngine.CoreModule): colliders (box, sphere, capsule, height field), Physics queries, RaycastHit, LayerMask.
+// Stand-in for the Unity engine (UnityEngine.CoreModule): colliders (box, capsule, height field), Physics queries, RaycastHit, LayerMask.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -29,24 +29,12 @@ namespace UnityEngine
         internal override bool HitsBox(Vector3 c, Vector3 half) => bounds.Intersects(new Bounds(c, half * 2f));
     }
 
-    public partial class SphereCollider : Collider
-    {
-        public Vector3 center { get; set; }
-        public float radius { get; set; } = 0.5f;
-        Vector3 C => transform.TransformPoint(center);
-        internal override Bounds GetBounds() => new Bounds(C, Vector3.one * (2f * radius));
-        internal override bool Ray(Vector3 o, Vector3 d, float max, out float t, out Vector3 n) => Shape.RaySphere(C, radius, o, d, max, out t, out n);
-        internal override bool HitsSphere(Vector3 c, float r) => (C - c).magnitude <= r + radius;
-        internal override bool HitsBox(Vector3 c, Vector3 half) { var p = C; return (new Bounds(c, half * 2f).ClosestPoint(p) - p).sqrMagnitude <= radius * radius; }
-    }
-
     // Always upright (rotation ignored): a vertical segment with a radius.
     public partial class CapsuleCollider : Collider
     {
         public Vector3 center { get; set; }
         public float radius { get; set; } = 0.5f;
         public float height { get; set; } = 2f;
-        public int direction { get; set; } = 1;
         Vector3 C => transform.TransformPoint(center);
         float Half => Math.Max(0f, height / 2f - radius);
         internal override Bounds GetBounds() => new Bounds(C, new Vector3(2f * radius, 2f * (Half + radius), 2f * radius));
@@ -155,18 +143,13 @@ namespace UnityEngine
         public Vector3 normal { get; set; }
         public float distance { get; set; }
         public Collider collider { get; internal set; }
-        public Transform transform => collider != null ? collider.transform : null;
     }
 
     public partial struct LayerMask
     {
         static readonly Dictionary<int, string> names = new Dictionary<int, string>
         { [0] = "Default", [4] = "Water", [9] = "character", [10] = "piece", [11] = "terrain", [12] = "static_solid", [13] = "item" };
-        public int value { get; set; }
-        public static implicit operator int(LayerMask m) => m.value;
-        public static implicit operator LayerMask(int v) => new LayerMask { value = v };
         public static int NameToLayer(string layerName) { foreach (var p in names) if (p.Value == layerName) return p.Key; return -1; }
-        public static string LayerToName(int layer) => names.TryGetValue(layer, out var n) ? n : "";
         public static int GetMask(params string[] layerNames) { int m = 0; foreach (var n in layerNames) { int l = NameToLayer(n); if (l >= 0) m |= 1 << l; } return m; }
     }
 

@@ -54,7 +54,6 @@ namespace UnityEngine
         public bool useWorldSpace { get; set; } = true;
         public int positionCount { get => positions.Length; set => Array.Resize(ref positions, Math.Max(0, value)); }
         public void SetPositions(Vector3[] points) { for (int i = 0; i < positions.Length && i < points.Length; i++) positions[i] = points[i]; }
-        public Vector3 GetPosition(int index) => positions[index];
         internal override void ResetClone() => positions = (Vector3[])positions.Clone();
     }
 
@@ -76,7 +75,6 @@ namespace UnityEngine
         public Shader shader { get; set; }
         public Material(Shader shader) { this.shader = shader; name = shader != null ? shader.name : ""; }
         public void SetInt(string name, int value) => values[name] = value;
-        public int GetInt(string name) => values.TryGetValue(name, out var v) ? (int)v : 0;
     }
 
     public partial class Texture : Object
@@ -99,19 +97,11 @@ namespace UnityEngine
             pixels ??= new Color[width * height];
             pixels[y * width + x] = color;
         }
-        public Color GetPixel(int x, int y)
-        {
-            if (pixels == null || width == 0 || height == 0) return Color.clear;
-            x = Math.Clamp(x, 0, width - 1); y = Math.Clamp(y, 0, height - 1);
-            return pixels[y * width + x];
-        }
         public void Apply() { }
         internal override void ResetClone() => pixels = (Color[])pixels?.Clone();
     }
 
     public partial class Font : Object
     {
-        public Font() { }
-        public Font(string name) { this.name = name; }
     }
 }
