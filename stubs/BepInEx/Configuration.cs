@@ -59,11 +59,10 @@ namespace BepInEx.Configuration
         public string Key { get; }
         public ConfigDescription Description { get; }
         public Type SettingType { get; }
-        public object DefaultValue { get; }
         public abstract object BoxedValue { get; set; }
 
-        protected ConfigEntryBase(ConfigFile file, string section, string key, Type type, object defaultValue, ConfigDescription description)
-        { ConfigFile = file; Section = section; Key = key; SettingType = type; DefaultValue = defaultValue; Description = description; }
+        protected ConfigEntryBase(ConfigFile file, string section, string key, Type type, ConfigDescription description)
+        { ConfigFile = file; Section = section; Key = key; SettingType = type; Description = description; }
 
         public string GetSerializedValue() => BoxedValue is IFormattable f ? f.ToString(null, CultureInfo.InvariantCulture) : BoxedValue?.ToString() ?? "";
 
@@ -80,7 +79,7 @@ namespace BepInEx.Configuration
     {
         T value;
         internal ConfigEntry(ConfigFile file, string section, string key, T defaultValue, ConfigDescription description)
-            : base(file, section, key, typeof(T), defaultValue, description) { value = Clamp(defaultValue); }
+            : base(file, section, key, typeof(T), description) { value = Clamp(defaultValue); }
 
         public T Value
         {

@@ -159,7 +159,6 @@ public static class GameWorld
     {
         var go = Template(name, "item");
         var drop = go.AddComponent<ItemDrop>();
-        drop.m_itemData.m_shared.m_name = name;
         drop.m_itemData.m_dropPrefab = go;
         set(drop.m_itemData.m_shared);
         drop.m_itemData.m_durability = drop.m_itemData.m_shared.m_maxDurability;

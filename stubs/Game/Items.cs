@@ -25,7 +25,6 @@ public class ItemDrop : MonoBehaviour
         [System.Serializable]
         public class SharedData
         {
-            public string m_name = "";
             public HitData.DamageTypes m_damages;
             public int m_toolTier;
             public GameObject m_spawnOnHitTerrain;

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
-public class GuiInputField : MonoBehaviour { public string text = ""; }
+public class GuiInputField : MonoBehaviour { }
 
 public class Terminal : MonoBehaviour
 {
@@ -11,12 +11,11 @@ public class Terminal : MonoBehaviour
 
     public class ConsoleEventArgs
     {
-        public string FullLine;
         public string[] Args;
         public Terminal Context;
         public ConsoleEventArgs(string line, Terminal context)
         {
-            FullLine = line; Context = context;
+            Context = context;
             Args = line.Split(new[] { ' ' }, System.StringSplitOptions.RemoveEmptyEntries);
         }
         public int Length => Args.Length;
@@ -25,12 +24,12 @@ public class Terminal : MonoBehaviour
 
     public class ConsoleCommand
     {
-        public string Command, Description;
+        public string Description;
         private readonly ConsoleEvent m_action;
         // A new command registers itself under its (lower-case) name.
         public ConsoleCommand(string command, string description, ConsoleEvent action)
         {
-            Command = command; Description = description; m_action = action;
+            Description = description; m_action = action;
             commands[command.ToLower()] = this;
         }
         public void RunAction(ConsoleEventArgs args) { m_action?.Invoke(args); }
@@ -75,7 +74,6 @@ public class Chat : Terminal
     public void SendText(string text)
     {
         m_input.gameObject.SetActive(true);
-        m_input.text = text;
         try
         {
             if (!text.StartsWith("/")) { AddString("Player: " + text); return; }
@@ -84,7 +82,7 @@ public class Chat : Terminal
             if (commands.TryGetValue(args[0].ToLower(), out var command)) command.RunAction(args);
             else AddString("Unknown command: " + args[0]);
         }
-        finally { if (m_input != null) { m_input.text = ""; m_input.gameObject.SetActive(false); } }
+        finally { if (m_input != null) { m_input.gameObject.SetActive(false); } }
     }
 }
 

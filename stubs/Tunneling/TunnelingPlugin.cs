@@ -2,7 +2,6 @@
 using System.Runtime.CompilerServices;
 using BepInEx;
 using BepInEx.Configuration;
-using BepInEx.Logging;
 using HarmonyLib;
 using UnityEngine;
 
@@ -13,13 +12,12 @@ namespace ValheimTunneling
     {
         public const string Id = "sam.valheim.tunneling";
         internal static TunnelingPlugin Instance;
-        internal static ManualLogSource Log;
         private ConfigEntry<KeyCode> _squareDigKey, _undoKey, _digStraightKey;
         private Harmony _harmony;
 
         private void Awake()
         {
-            Instance = this; Log = Logger;
+            Instance = this;
             _squareDigKey = Config.Bind("Keys", "SquareDigKey", KeyCode.F7, "Toggles square digging.");
             _undoKey = Config.Bind("Keys", "UndoKey", KeyCode.F6, "Undoes the last dig or terrain edit.");
             _digStraightKey = Config.Bind("Keys", "DigStraightKey", KeyCode.F8, "Toggles digging straight (level) into walls.");

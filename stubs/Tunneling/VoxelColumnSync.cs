@@ -70,8 +70,6 @@ namespace ValheimTunneling
 
     public sealed class VoxelChunk : MonoBehaviour, IDestructible
     {
-        public Vector2Int Column;
-
         // A pickaxe hit on voxel ground digs with the attacker's tool and its terrain op.
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Damage(HitData hit)

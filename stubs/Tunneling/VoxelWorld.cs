@@ -26,7 +26,7 @@ namespace ValheimTunneling
         static readonly List<UndoEntry> s_undo = new List<UndoEntry>();
         const int UndoLimit = 100;
 
-        sealed class UndoEntry { public Player Player; public List<VoxelOp> Ops; public List<Vector2Int> Columns; public string Label; }
+        sealed class UndoEntry { public List<VoxelOp> Ops; public List<Vector2Int> Columns; public string Label; }
 
         public static int QueuedRebuilds => s_queue.Count;
         static float WaterLevel => ZoneSystem.instance != null ? ZoneSystem.instance.m_waterLevel : 30f;
@@ -142,7 +142,7 @@ namespace ValheimTunneling
             go.AddComponent<ZNetView>();
             s = go.AddComponent<VoxelColumnSync>();
             s.Column = column;
-            go.AddComponent<VoxelChunk>().Column = column;
+            go.AddComponent<VoxelChunk>();
             var hf = go.AddComponent<HeightFieldCollider>();
             hf.Min = new Vector2(column.x * ColumnSize, column.y * ColumnSize);
             hf.Max = new Vector2((column.x + 1) * ColumnSize, (column.y + 1) * ColumnSize);
@@ -267,7 +267,7 @@ namespace ValheimTunneling
         public static void RecordUndoMany(Player player, List<VoxelOp> ops, IEnumerable<Vector2Int> columns, string label)
         {
             if (ops == null || ops.Count == 0) return;
-            s_undo.Add(new UndoEntry { Player = player, Ops = new List<VoxelOp>(ops), Columns = columns?.Distinct().ToList() ?? new List<Vector2Int>(), Label = label ?? "edit" });
+            s_undo.Add(new UndoEntry { Ops = new List<VoxelOp>(ops), Columns = columns?.Distinct().ToList() ?? new List<Vector2Int>(), Label = label ?? "edit" });
             if (s_undo.Count > UndoLimit) s_undo.RemoveAt(0);
         }
 

@@ -72,8 +72,7 @@ namespace UnityEngine
     public partial class Material : Object
     {
         readonly Dictionary<string, float> values = new Dictionary<string, float>();
-        public Shader shader { get; set; }
-        public Material(Shader shader) { this.shader = shader; name = shader != null ? shader.name : ""; }
+        public Material(Shader shader) { name = shader != null ? shader.name : ""; }
         public void SetInt(string name, int value) => values[name] = value;
     }
 
@@ -88,8 +87,7 @@ namespace UnityEngine
     public partial class Texture2D : Texture
     {
         Color[] pixels;
-        public TextureFormat format { get; private set; }
-        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) { format = textureFormat; Reinitialize(width, height); }
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) { Reinitialize(width, height); }
         public bool Reinitialize(int width, int height) { this.width = Math.Max(0, width); this.height = Math.Max(0, height); pixels = null; return true; }
         public void SetPixel(int x, int y, Color color)
         {
