@@ -30,11 +30,7 @@ namespace BepInEx.Configuration
             return entry;
         }
 
-        public ConfigEntryBase this[string section, string key]
-            => Find(section, key) ?? throw new KeyNotFoundException("No config entry [" + section + "] " + key);
-
         public bool TryGetEntry(string section, string key, out ConfigEntryBase entry) => (entry = Find(section, key)) != null;
-        public bool TryGetEntry<T>(string section, string key, out ConfigEntry<T> entry) => (entry = Find(section, key) as ConfigEntry<T>) != null;
 
         ConfigEntryBase Find(string section, string key) => entries.FirstOrDefault(e => e.Section == section && e.Key == key);
 
@@ -63,11 +59,10 @@ namespace BepInEx.Configuration
         public string Key { get; }
         public ConfigDescription Description { get; }
         public Type SettingType { get; }
-        public object DefaultValue { get; }
         public abstract object BoxedValue { get; set; }
 
-        protected ConfigEntryBase(ConfigFile file, string section, string key, Type type, object defaultValue, ConfigDescription description)
-        { ConfigFile = file; Section = section; Key = key; SettingType = type; DefaultValue = defaultValue; Description = description; }
+        protected ConfigEntryBase(ConfigFile file, string section, string key, Type type, ConfigDescription description)
+        { ConfigFile = file; Section = section; Key = key; SettingType = type; Description = description; }
 
         public string GetSerializedValue() => BoxedValue is IFormattable f ? f.ToString(null, CultureInfo.InvariantCulture) : BoxedValue?.ToString() ?? "";
 
@@ -84,7 +79,7 @@ namespace BepInEx.Configuration
     {
         T value;
         internal ConfigEntry(ConfigFile file, string section, string key, T defaultValue, ConfigDescription description)
-            : base(file, section, key, typeof(T), defaultValue, description) { value = Clamp(defaultValue); }
+            : base(file, section, key, typeof(T), description) { value = Clamp(defaultValue); }
 
         public T Value
         {
@@ -137,7 +132,6 @@ namespace BepInEx.Configuration
         { MainKey = mainKey; this.modifiers = modifiers ?? Array.Empty<KeyCode>(); }
 
         public bool IsDown() => MainKey != KeyCode.None && Input.GetKeyDown(MainKey) && Modifiers.All(Input.GetKey);
-        public bool IsPressed() => MainKey != KeyCode.None && Input.GetKey(MainKey) && Modifiers.All(Input.GetKey);
 
         // "F4", or with modifiers "F4 + LeftControl"; Parse reads the same form.
         public override string ToString() => string.Join(" + ", new[] { MainKey }.Concat(Modifiers));

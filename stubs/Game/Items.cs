@@ -25,7 +25,6 @@ public class ItemDrop : MonoBehaviour
         [System.Serializable]
         public class SharedData
         {
-            public string m_name = "";
             public HitData.DamageTypes m_damages;
             public int m_toolTier;
             public GameObject m_spawnOnHitTerrain;
@@ -97,7 +96,6 @@ public class Destructible : MonoBehaviour, IDestructible
     }
 }
 
-public class Pickable : MonoBehaviour { }
 public class TreeBase : MonoBehaviour { }
 public class TreeLog : MonoBehaviour { }
 public class Ship : MonoBehaviour { }
