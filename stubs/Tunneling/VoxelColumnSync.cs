@@ -37,6 +37,7 @@ namespace ValheimTunneling
         {
             if (ops == null || ops.Count == 0) return;
             if (!IsValid) throw new InvalidOperationException("Tunnel record " + Column + " is not valid");
+            if (_ops.Count == 0) VoxelWorld.TakeBase(Column);
             _ops.AddRange(ops);
             Write();
         }

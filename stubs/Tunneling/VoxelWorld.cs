@@ -14,11 +14,12 @@ namespace ValheimTunneling
         public static Dictionary<Vector2Int, VoxelColumnSync> s_syncs = new Dictionary<Vector2Int, VoxelColumnSync>();
 
         // The model: every applied op in order, carves indexed by the columns their bounding square touches,
-        // and per-vertex offsets of the base surface from the seed height.
+        // per-vertex offsets of the base surface from the ground, and the ground of the columns that hold a record.
         static readonly List<VoxelOp> s_applied = new List<VoxelOp>();
         static readonly HashSet<VoxelOp> s_appliedSet = new HashSet<VoxelOp>();
         static readonly Dictionary<Vector2Int, List<VoxelOp>> s_carves = new Dictionary<Vector2Int, List<VoxelOp>>();
         static readonly Dictionary<(int, int), float> s_deltas = new Dictionary<(int, int), float>();
+        static readonly Dictionary<(int, int), float> s_bases = new Dictionary<(int, int), float>();
         static readonly List<VoxelOp> NoCarves = new List<VoxelOp>();
         static readonly List<VoxelColumnSync> s_queue = new List<VoxelColumnSync>();
         static readonly HashSet<VoxelColumnSync> s_batched = new HashSet<VoxelColumnSync>();
@@ -34,13 +35,14 @@ namespace ValheimTunneling
         // A new session: forget the model, queues and undo; replay the records of syncs that are still alive.
         internal static void Reset()
         {
-            s_applied.Clear(); s_appliedSet.Clear(); s_carves.Clear(); s_deltas.Clear();
+            s_applied.Clear(); s_appliedSet.Clear(); s_carves.Clear(); s_deltas.Clear(); s_bases.Clear();
             s_queue.Clear(); s_batched.Clear(); s_batchDepth = 0; s_undo.Clear();
             SquareDig = DigStraight = false;
             foreach (var key in s_syncs.Keys.ToList())
             {
                 var s = s_syncs[key];
                 if (s == null) { s_syncs.Remove(key); continue; }
+                if (s.OpCount > 0) TakeBase(key);
                 foreach (var op in s.Ops) ApplySaved(op, key);
             }
         }
@@ -51,15 +53,37 @@ namespace ValheimTunneling
 
         public static float SeedHeight(Heightmap h, float x, float z) => h.GetHeight(x, z);
 
+        // The ground under a vertex: the terrain heightmap as it stands (the generated height beyond every
+        // heightmap), or, in a column that holds a record, the heightmap as it stood when it got its first one.
+        static float Ground(int i, int j) => s_bases.TryGetValue((i, j), out float b) ? b : HeightmapAt(i, j);
+
+        static float HeightmapAt(int i, int j)
+        {
+            var h = Heightmap.FindHeightmap(new Vector3(i * Grid, 0f, j * Grid));
+            return h != null ? h.GetHeight(i * Grid, j * Grid) : WorldGenerator.GetHeight(i * Grid, j * Grid);
+        }
+
+        static IEnumerable<(int i, int j)> VerticesOf(Vector2Int column)
+        {
+            int n = (int)(ColumnSize / Grid);
+            for (int i = column.x * n; i < (column.x + 1) * n; i++)
+                for (int j = column.y * n; j < (column.y + 1) * n; j++) yield return (i, j);
+        }
+
+        // A column's first record: its ground is taken from the heightmap now; from then on only voxel ops move it.
+        internal static void TakeBase(Vector2Int column) { foreach (var v in VerticesOf(column)) s_bases[v] = HeightmapAt(v.i, v.j); }
+
+        static void ReleaseBase(Vector2Int column) { foreach (var v in VerticesOf(column)) s_bases.Remove(v); }
+
         static float Vertex(int i, int j)
         {
-            float h = WorldGenerator.GetHeight(i * Grid, j * Grid);
+            float h = Ground(i, j);
             return s_deltas.TryGetValue((i, j), out float d) ? h + d : h;
         }
 
-        static void SetVertex(int i, int j, float height) => s_deltas[(i, j)] = height - WorldGenerator.GetHeight(i * Grid, j * Grid);
+        static void SetVertex(int i, int j, float height) => s_deltas[(i, j)] = height - Ground(i, j);
 
-        // The base surface (seed plus terrain-sized edits), bilinear between 0.5 m vertices.
+        // The base surface (ground plus terrain-sized edits), bilinear between 0.5 m vertices.
         public static float BaseTop(float x, float z)
         {
             double fx = x / Grid, fz = z / Grid;
@@ -218,7 +242,7 @@ namespace ValheimTunneling
         internal static void Forget(VoxelColumnSync s)
         {
             s_queue.Remove(s); s_batched.Remove(s);
-            if (s_syncs.TryGetValue(s.Column, out var cur) && ReferenceEquals(cur, s)) s_syncs.Remove(s.Column);
+            if (s_syncs.TryGetValue(s.Column, out var cur) && ReferenceEquals(cur, s)) { s_syncs.Remove(s.Column); ReleaseBase(s.Column); }
         }
 
         // The collider reads the live model, so building a column only clears its queued flag.

@@ -23,6 +23,16 @@ public class HoeTests
         Assert.Equal(Map(9, 9), Top(9, 9), 3);
     }
 
+    [Fact]
+    public void AddEarthRefillsANativePitOnNaturalGround()
+    {
+        using var w = new World();
+        w.Run("equip Pickaxe", "move 37 40", "swing 40 40", "swing 40 40", "equip Hoe");
+        float pit = Map(40, 40);
+        Assert.Contains("status Valid, spent: stamina 5.0", w.Run("place AddEarth 40 40"));
+        Assert.Equal(pit + .5f, Map(40, 40), 3);
+    }
+
     [Theory]
     [InlineData("LevelWall", "This wall, ceiling or stair tool requires tunneling ON.")]
     [InlineData("Interior", "Interior hoe shaping requires tunneling ON.")]
