@@ -68,7 +68,7 @@ public sealed class HostSession
             case "chat": Chat.instance.SendText(rest); Frames(1); break;
             case "spawn": var spawned = ZNetScene.instance.SpawnPrefab(a[1], Ground(F(a[2]), F(a[3]))); System.Console.WriteLine(spawned != null ? "Spawned " + spawned.name : "Unknown prefab " + a[1]); Frames(1); break;
             case "height": Height(F(a[1]), F(a[2])); break;
-            case "config": Config(a[1], a[2], a[3]); Frames(1); break;
+            case "config": Config(string.Join(" ", a.Skip(1).Take(a.Length - 3)), a[a.Length - 2], a[a.Length - 1]); Frames(1); break;
             default: System.Console.WriteLine("Unknown command: " + a[0]); break;
         }
         return true;

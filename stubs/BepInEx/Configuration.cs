@@ -12,13 +12,29 @@ namespace BepInEx.Configuration
     public sealed class ConfigFile
     {
         readonly List<ConfigEntryBase> entries = new List<ConfigEntryBase>();
+        readonly Dictionary<(string, string), string> saved = new Dictionary<(string, string), string>();
         public string ConfigFilePath { get; }
-        public ConfigFile(string configPath) { ConfigFilePath = configPath; }
+
+        // Reads the values saved by an earlier start, in the form Save writes ("# " lines are comments).
+        public ConfigFile(string configPath)
+        {
+            ConfigFilePath = configPath;
+            if (!File.Exists(configPath)) return;
+            string section = "";
+            foreach (var raw in File.ReadAllLines(configPath))
+            {
+                var line = raw.Trim();
+                int eq = line.IndexOf('=');
+                if (line.StartsWith("[") && line.EndsWith("]")) section = line.Substring(1, line.Length - 2).Trim();
+                else if (!line.StartsWith("#") && eq > 0) saved[(section, line.Substring(0, eq).Trim())] = line.Substring(eq + 1).Trim();
+            }
+        }
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
             => Bind(section, key, defaultValue, (ConfigDescription)description);
 
-        // A second Bind of the same section and key returns the entry bound first, with its current value.
+        // A second Bind of the same section and key returns the entry bound first, with its current value;
+        // a new entry starts at the value saved for it, else at its default.
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription)
         {
             var old = Find(section, key);
@@ -26,6 +42,9 @@ namespace BepInEx.Configuration
                 return old as ConfigEntry<T> ?? throw new ArgumentException("[" + section + "] " + key + " is bound as " + old.SettingType.Name + ", not " + typeof(T).Name);
             var entry = new ConfigEntry<T>(this, section, key, defaultValue, configDescription);
             entries.Add(entry);
+            // A saved value that does not parse leaves the default.
+            if (saved.TryGetValue((section, key), out var value))
+                try { entry.SetSerializedValue(value); } catch (Exception e) when (e is FormatException || e is ArgumentException || e is InvalidCastException || e is OverflowException) { }
             Save();
             return entry;
         }

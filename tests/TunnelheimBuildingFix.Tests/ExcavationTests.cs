@@ -44,6 +44,16 @@ public class ExcavationTests
     }
 
     [Fact]
+    public void ToggleKeySavedInTheConfigFileHoldsAtStart()
+    {
+        using var w = new World("[Excavation]\n# edited by the user\nToggleKey = F9\n");
+        w.Run("key F4");
+        Assert.False(ExcavationMode.Enabled);
+        Assert.Contains("HUD: Tunneling ON", w.Run("key F9"));
+        Assert.True(ExcavationMode.Enabled);
+    }
+
+    [Fact]
     public void OffMiningFollowsTheNativeHeightOnVoxelGround()
     {
         using var w = new World();

@@ -16,9 +16,11 @@ public sealed class World : IDisposable
     public HostSession Host { get; }
     public Player Player => Host.Player;
 
-    public World(params (string section, string key, string value)[] config)
+    /// <param name="savedConfig">the plugin's config file as saved before the start, or null</param>
+    public World(string savedConfig = null, params (string section, string key, string value)[] config)
     {
         System.Console.SetOut(output);
+        if (savedConfig != null) { Directory.CreateDirectory(ConfigPath); File.WriteAllText(Path.Combine(ConfigPath, Plugin.Id + ".cfg"), savedConfig); }
         Host = new HostSession(ConfigPath);
         foreach (var c in config) Run("config " + c.section + " " + c.key + " " + c.value);
     }
