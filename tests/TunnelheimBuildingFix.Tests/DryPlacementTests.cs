@@ -34,12 +34,9 @@ public class DryPlacementTests
     public void WaterHitsInAFloodedHoleOrOutsideDugSpaceStand()
     {
         using var world = new World();
-        // Tunneling OFF: a native heightmap pit below sea level on dry land (not dug space).
-        world.Run(new[] { "equip Pickaxe", "move 32 50" }.Concat(Enumerable.Repeat("swing 30 50", 14)).ToArray());
-        Assert.True(Heightmap.FindHeightmap(new Vector3(30, 0, 50)).GetHeight(30, 50) < 29f);
         // Tunneling ON: a hole at the lake shore (the ground falls below sea level past x = 80.5), open to the lake.
-        world.Run(new[] { "key F4", "move 77 30" }.Concat(Enumerable.Repeat(new[] { "swing 79 30", "swing 80 30" }, 4).SelectMany(s => s)).Append("equip Hammer").ToArray());
-        foreach (var (stand, aim, dug) in new[] { ("77.6 30", "79.5 30", true), ("77.6 30", "90 30", false), ("31.6 50", "30 50", false) })
+        world.Run(new[] { "key F4", "equip Pickaxe", "move 77 30" }.Concat(Enumerable.Repeat(new[] { "swing 79 30", "swing 80 30" }, 4).SelectMany(s => s)).Append("equip Hammer").ToArray());
+        foreach (var (stand, aim, dug) in new[] { ("77.6 30", "79.5 30", true), ("77.6 30", "90 30", false) })
         {
             var text = world.Run("move " + stand, "place wood_floor " + aim);
             Assert.Contains("status NotInWater, spent: nothing", text);

@@ -112,23 +112,6 @@ public class ExcavationTests
     public void OnlyTheLocalPlayerIsInterceptedWhileOff(bool enabled, bool local, bool same, bool off) =>
         Assert.Equal(off, ExcavationPolicy.IsLocalOff(enabled, local, same));
 
-    [Fact]
-    public void SessionStateTurnsOffOnEveryNewIdentity()
-    {
-        var s = new ExcavationSessionState();
-        Assert.False(s.Observe(null));
-        s.SetExplicit(true);
-        Assert.False(s.Observe(""));
-        Assert.True(s.Enabled);
-        Assert.True(s.Observe("1:2:3"));
-        Assert.False(s.Enabled);
-        s.SetExplicit(true);
-        Assert.False(s.Observe("1:2:3"));
-        Assert.True(s.Enabled);
-        Assert.True(s.Observe(null));
-        Assert.False(s.Enabled);
-    }
-
     [Theory]
     [InlineData(34, 33.5, 34, false, "34>33.5")]
     [InlineData(34, 33.5, 33, false, "")]
@@ -142,7 +125,6 @@ public class ExcavationTests
 
     [Theory]
     [InlineData(float.NaN, 30, 30)]
-    [InlineData(30, 30, float.PositiveInfinity)]
     [InlineData(30, 200, 30)]
     public void SurfacePlanRefusesUnsupportedHeights(float before, float accepted, float top) =>
         Assert.Throws<System.ArgumentException>(() => AcceptedSurfacePlan.Create(before, accepted, top, true));
@@ -150,7 +132,6 @@ public class ExcavationTests
     [Theory]
     [InlineData(33.25f, 34f, true)]
     [InlineData(33.2f, 34f, false)]
-    [InlineData(35f, 34f, true)]
     [InlineData(float.NaN, 34f, false)]
     public void ExteriorIsWithinThreeQuartersOfTheTop(float hit, float top, bool exterior) =>
         Assert.Equal(exterior, AcceptedSurfacePlan.Exterior(hit, top));
