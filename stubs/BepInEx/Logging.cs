@@ -5,14 +5,11 @@ namespace BepInEx.Logging
 {
     public static class Logger
     {
-        public static event Action<string> LineWritten;
         public static ManualLogSource CreateLogSource(string sourceName) => new ManualLogSource(sourceName);
 
         internal static void Write(string level, string source, object data)
         {
-            string line = "[" + level.PadRight(7) + ":" + source + "] " + data;
-            Console.WriteLine(line);
-            LineWritten?.Invoke(line);
+            Console.WriteLine("[" + level.PadRight(7) + ":" + source + "] " + data);
         }
     }
 

@@ -1,7 +1,6 @@
 // Stand-in for the BepInEx mod loader: plugin attributes, plugin info, the plugin base class and paths.
 using System;
 using System.IO;
-using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using UnityEngine;
@@ -40,19 +39,14 @@ namespace BepInEx
 
     public abstract class BaseUnityPlugin : MonoBehaviour
     {
-        public PluginInfo Info { get; }
         public ConfigFile Config { get; }
         protected ManualLogSource Logger { get; }
 
-        // Runs inside AddComponent before Awake, so Config, Logger and Info are ready there.
+        // Runs inside AddComponent before Awake, so Config and Logger are ready there.
         protected BaseUnityPlugin()
         {
             var meta = (BepInPlugin)Attribute.GetCustomAttribute(GetType(), typeof(BepInPlugin))
                 ?? new BepInPlugin(GetType().FullName, GetType().Name, "0.0.0");
-            if (!Chainloader.PluginInfos.TryGetValue(meta.GUID, out var info) || info.Instance != null)
-                info = new PluginInfo { Metadata = meta };
-            info.Instance = this;
-            Info = info;
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, meta.GUID + ".cfg"));
             Logger = BepInEx.Logging.Logger.CreateLogSource(meta.Name);
         }

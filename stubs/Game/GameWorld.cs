@@ -15,7 +15,7 @@ public static class GameWorld
         Heightmap.ExcludeCollision = null;
         Heightmap.s_heightmaps.Clear(); Location.s_allLocations.Clear(); PrivateArea.m_allAreas.Clear(); Terminal.commands.Clear();
         Console.m_visible = Menu.m_visible = TextInput.m_visible = InventoryGui.m_visible = StoreGui.m_visible = Minimap.m_open = false;
-        ZCursor.LockState = CursorLockMode.None; ZCursor.Visible = true;
+        ZCursor.LockState = CursorLockMode.None;
         new ZDOMan(1001L);
 
         var main = new GameObject("_GameMain");

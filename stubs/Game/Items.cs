@@ -106,13 +106,13 @@ public class Location : MonoBehaviour
 {
     public static List<Location> s_allLocations = new List<Location>();
     public bool m_noBuild = true;
-    public float m_exteriorRadius = 12f, m_interiorRadius = 12f;
+    public float m_exteriorRadius = 12f;
     private void Awake() { s_allLocations.Add(this); }
     private void OnDestroy() { s_allLocations.Remove(this); }
     public bool IsInside(Vector3 point, float radius, bool buildCheck)
     {
         var p = transform.position; float dx = point.x - p.x, dz = point.z - p.z;
-        float r = (buildCheck ? m_exteriorRadius : m_interiorRadius) + radius;
+        float r = m_exteriorRadius + radius;
         return dx * dx + dz * dz < r * r;
     }
     public static bool IsInsideNoBuildLocation(Vector3 point)

@@ -118,13 +118,11 @@ public class ZNet : MonoBehaviour
 public class ZNetScene : MonoBehaviour
 {
     public static ZNetScene instance;
-    public List<GameObject> m_prefabs = new List<GameObject>();
     private readonly Dictionary<int, GameObject> m_namedPrefabs = new Dictionary<int, GameObject>();
     private void Awake() { instance = this; }
     private void OnDestroy() { if (instance == this) instance = null; }
     public void AddPrefab(GameObject prefab)
     {
-        m_prefabs.Add(prefab);
         m_namedPrefabs[Utils.GetPrefabName(prefab.name).GetStableHashCode()] = prefab;
     }
     public GameObject GetPrefab(int hash) { return m_namedPrefabs.TryGetValue(hash, out var p) ? p : null; }

@@ -15,8 +15,6 @@ public class MessageHud : MonoBehaviour
 public class Character : MonoBehaviour
 {
     public float m_health = 100f;
-    protected ZNetView m_nview;
-    protected virtual void Awake() { m_nview = GetComponent<ZNetView>(); }
     public bool IsDead() { return m_health <= 0f; }
     // Only the local player's messages reach the HUD.
     public void Message(MessageHud.MessageType type, string msg)

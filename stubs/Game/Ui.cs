@@ -24,12 +24,11 @@ public class Terminal : MonoBehaviour
 
     public class ConsoleCommand
     {
-        public string Description;
         private readonly ConsoleEvent m_action;
         // A new command registers itself under its (lower-case) name.
         public ConsoleCommand(string command, string description, ConsoleEvent action)
         {
-            Description = description; m_action = action;
+            m_action = action;
             commands[command.ToLower()] = this;
         }
         public void RunAction(ConsoleEventArgs args) { m_action?.Invoke(args); }
@@ -38,16 +37,11 @@ public class Terminal : MonoBehaviour
     public static Dictionary<string, ConsoleCommand> commands = new Dictionary<string, ConsoleCommand>();
     public GuiInputField m_input;
 
-    // Rebuilds the registry with the game's own commands.
+    // Rebuilds the registry; the stand-in game has no commands of its own.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static void InitTerminal()
     {
         commands.Clear();
-        new ConsoleCommand("help", "List the available commands.", args =>
-        {
-            var names = new List<string>(commands.Keys); names.Sort(System.StringComparer.Ordinal);
-            foreach (var n in names) args.Context?.AddString(n + " - " + commands[n].Description);
-        });
     }
 
     public virtual void AddString(string text) { System.Console.WriteLine("Chat: " + text); }
@@ -101,8 +95,7 @@ public static class ZInput
 public static class ZCursor
 {
     public static CursorLockMode LockState { get; set; }
-    public static bool Visible { get; set; } = true;
-    public static void Show() { Visible = true; }
+    public static void Show() { }
 }
 
 // Follows the local player: the camera sits at the player's eye; the host turns it.
@@ -120,7 +113,6 @@ public class GameCamera : MonoBehaviour
     {
         bool ui = Console.IsVisible() || Menu.IsVisible() || TextInput.IsVisible() || InventoryGui.IsVisible() || StoreGui.IsVisible() || Minimap.IsOpen() || (Chat.instance != null && Chat.instance.HasFocus());
         ZCursor.LockState = ui ? CursorLockMode.None : CursorLockMode.Locked;
-        ZCursor.Visible = ui;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

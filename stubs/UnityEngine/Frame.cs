@@ -1,6 +1,5 @@
 // Stand-in for the Unity engine (UnityEngine.CoreModule): the frame loop (Frame), Time, Application, Screen, Input, and the SceneManagement namespace.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 
@@ -14,12 +13,8 @@ namespace UnityEngine
             Time.frameCount++;
             Input.BeginFrame();
             var list = Lifecycle.behaviours.ToArray();
-            foreach (var b in list)
-                if (Lifecycle.Ready(b) && !b.started)
-                {
-                    b.started = true;
-                    if (Lifecycle.Call(b, "Start") is IEnumerator routine && Lifecycle.Ready(b)) b.StartCoroutine(routine);
-                }
+            // A behaviour updates from the first frame that begins with it ready.
+            foreach (var b in list) if (Lifecycle.Ready(b)) b.started = true;
             foreach (var b in list) if (Lifecycle.Ready(b) && b.started) Lifecycle.Call(b, "Update");
             Lifecycle.StepCoroutines();
             GUI.RunPasses();
@@ -90,7 +85,6 @@ namespace UnityEngine
 
         public static bool GetKey(KeyCode key) => now.Contains(key);
         public static bool GetKeyDown(KeyCode key) => now.Contains(key) && !before.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => before.Contains(key) && !now.Contains(key);
         public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
     }

@@ -68,11 +68,11 @@ namespace UnityEngine
         }
     }
 
+    // A fixed height: the only option the plugin asks for.
     public sealed partial class GUILayoutOption
     {
-        internal readonly bool isHeight;
-        internal readonly float value;
-        internal GUILayoutOption(bool isHeight, float value) { this.isHeight = isHeight; this.value = value; }
+        internal readonly float height;
+        internal GUILayoutOption(float height) { this.height = height; }
     }
 
     public sealed partial class Event
@@ -200,7 +200,7 @@ namespace UnityEngine
         // A plain cursor: vertical groups stack full-width rows, horizontal groups place 120 px cells.
         internal static Rect Next(GUIStyle style, GUILayoutOption[] options, float defaultHeight, float? width = null, float? height = null)
         {
-            foreach (var o in options ?? Array.Empty<GUILayoutOption>()) if (o.isHeight) height = o.value; else width = o.value;
+            foreach (var o in options ?? Array.Empty<GUILayoutOption>()) height = o.height;
             if (width == null && style != null && style.fixedWidth > 0) width = style.fixedWidth;
             if (height == null && style != null && style.fixedHeight > 0) height = style.fixedHeight;
             float h = height ?? defaultHeight;
@@ -215,7 +215,7 @@ namespace UnityEngine
         static void Open(bool horizontal, GUILayoutOption[] options)
         {
             var p = Top; float? h = null;
-            foreach (var o in options ?? Array.Empty<GUILayoutOption>()) if (o.isHeight) h = o.value;
+            foreach (var o in options ?? Array.Empty<GUILayoutOption>()) h = o.height;
             groups.Push(new Group { x = p.horizontal ? p.x + p.cursor : p.x, y = p.horizontal ? p.y : p.y + p.cursor, width = p.horizontal ? 120f : p.width, horizontal = horizontal, height = h });
         }
         static void Close()
@@ -225,7 +225,7 @@ namespace UnityEngine
             Next(null, null, 0, g.horizontal ? g.cursor : g.width, g.height ?? (g.horizontal ? g.extent : g.cursor));
         }
 
-        public static GUILayoutOption Height(float height) => new GUILayoutOption(true, height);
+        public static GUILayoutOption Height(float height) => new GUILayoutOption(height);
         public static void Label(string text, params GUILayoutOption[] options) => Label(text, GUI.skin.label, options);
         public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) { Next(style, options, 22); GUI.Record("label: " + text); }
         public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options) { Next(style, options, 24); return GUI.ButtonLogic(text ?? ""); }

@@ -224,10 +224,9 @@ namespace UnityEngine
     public sealed partial class Coroutine
     {
         internal MonoBehaviour owner;
-        internal readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
+        internal IEnumerator routine;
         internal bool done;
         internal int startFrame;
-        internal Coroutine waitFor;
     }
 
     public partial class MonoBehaviour : Behaviour
@@ -245,8 +244,8 @@ namespace UnityEngine
         public Coroutine StartCoroutine(IEnumerator routine)
         {
             if (routine == null) throw new NullReferenceException("routine is null");
-            var c = new Coroutine { owner = this, startFrame = Time.frameCount };
-            c.stack.Push(routine); Lifecycle.coroutines.Add(c); Lifecycle.Step(c);
+            var c = new Coroutine { owner = this, routine = routine, startFrame = Time.frameCount };
+            Lifecycle.coroutines.Add(c); Lifecycle.Step(c);
             return c;
         }
         public void StopAllCoroutines() { foreach (var c in Lifecycle.coroutines) if (c.owner == (object)this) c.done = true; }
@@ -283,20 +282,11 @@ namespace UnityEngine
             foreach (var child in g.transform.children.ToArray()) AwakeTree(child.gameObject);
         }
 
+        // Every yielded value waits one frame (the plugin yields only null).
         internal static void Step(Coroutine c)
         {
-            while (!c.done)
-            {
-                if (c.waitFor != null) { if (!c.waitFor.done) return; c.waitFor = null; }
-                var top = c.stack.Peek();
-                bool moved;
-                try { moved = top.MoveNext(); }
-                catch (Exception e) { Debug.LogException(e); c.done = true; return; }
-                if (!moved) { c.stack.Pop(); if (c.stack.Count == 0) c.done = true; continue; }
-                if (top.Current is IEnumerator nested) { c.stack.Push(nested); continue; }
-                if (top.Current is Coroutine other && !other.done) c.waitFor = other;
-                return;
-            }
+            try { if (!c.routine.MoveNext()) c.done = true; }
+            catch (Exception e) { Debug.LogException(e); c.done = true; }
         }
 
         // Coroutines resume after Update; one started this frame already ran to its first yield.

@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine (UnityEngine.CoreModule): colliders (box, sphere, capsule, mesh as its box, height field), Physics queries, RaycastHit, LayerMask.
+// Stand-in for the Unity engine (UnityEngine.CoreModule): colliders (box, capsule, height field), Physics queries, RaycastHit, LayerMask.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -30,20 +30,6 @@ namespace UnityEngine
     }
 
     // Always upright (rotation ignored): a vertical segment with a radius.
-    // Answers queries as the box its center and size give.
-    public partial class MeshCollider : BoxCollider { }
-
-    public partial class SphereCollider : Collider
-    {
-        public Vector3 center { get; set; }
-        public float radius { get; set; } = 0.5f;
-        Vector3 C => transform.TransformPoint(center);
-        internal override Bounds GetBounds() => new Bounds(C, Vector3.one * (2f * radius));
-        internal override bool Ray(Vector3 o, Vector3 d, float max, out float t, out Vector3 n) => Shape.RaySphere(C, radius, o, d, max, out t, out n);
-        internal override bool HitsSphere(Vector3 c, float r) => (C - c).magnitude <= r + radius;
-        internal override bool HitsBox(Vector3 c, Vector3 half) { var p = C; return (new Bounds(c, half * 2f).ClosestPoint(p) - p).sqrMagnitude <= radius * radius; }
-    }
-
     public partial class CapsuleCollider : Collider
     {
         public Vector3 center { get; set; }

@@ -46,15 +46,13 @@ namespace UnityEngine
 
     public partial class LineRenderer : Renderer
     {
-        Vector3[] positions = new Vector3[0];
         public float startWidth { get; set; } = 1f;
         public float endWidth { get; set; } = 1f;
         public Color startColor { get; set; } = Color.white;
         public Color endColor { get; set; } = Color.white;
         public bool useWorldSpace { get; set; } = true;
-        public int positionCount { get => positions.Length; set => Array.Resize(ref positions, Math.Max(0, value)); }
-        public void SetPositions(Vector3[] points) { for (int i = 0; i < positions.Length && i < points.Length; i++) positions[i] = points[i]; }
-        internal override void ResetClone() => positions = (Vector3[])positions.Clone();
+        public int positionCount { get; set; }
+        public void SetPositions(Vector3[] points) { }
     }
 
     public partial class Shader : Object
@@ -71,9 +69,8 @@ namespace UnityEngine
 
     public partial class Material : Object
     {
-        readonly Dictionary<string, float> values = new Dictionary<string, float>();
         public Material(Shader shader) { name = shader != null ? shader.name : ""; }
-        public void SetInt(string name, int value) => values[name] = value;
+        public void SetInt(string name, int value) { }
     }
 
     public partial class Texture : Object
@@ -86,17 +83,10 @@ namespace UnityEngine
 
     public partial class Texture2D : Texture
     {
-        Color[] pixels;
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) { Reinitialize(width, height); }
-        public bool Reinitialize(int width, int height) { this.width = Math.Max(0, width); this.height = Math.Max(0, height); pixels = null; return true; }
-        public void SetPixel(int x, int y, Color color)
-        {
-            if (x < 0 || y < 0 || x >= width || y >= height) return;
-            pixels ??= new Color[width * height];
-            pixels[y * width + x] = color;
-        }
+        public bool Reinitialize(int width, int height) { this.width = Math.Max(0, width); this.height = Math.Max(0, height); return true; }
+        public void SetPixel(int x, int y, Color color) { }
         public void Apply() { }
-        internal override void ResetClone() => pixels = (Color[])pixels?.Clone();
     }
 
     public partial class Font : Object
