@@ -288,7 +288,7 @@ namespace TunnelheimBuildingFix
             ILGenerator g = bridge.GetILGenerator();
             // Forwards the four ShapedDig arguments unchanged, then unboxes the object result back
             // to the op type.
-            for (int i = 0; i < 4; i++) g.Emit(OpCodes.Ldarg, i);
+            for (int i = 0; i < 4; i++) g.Emit(OpCodes.Ldarg, (short)i);
             g.Emit(OpCodes.Call, AccessTools.Method(typeof(CanalMode), "Shape"));
             g.Emit(OpCodes.Unbox_Any, opType);
             g.Emit(OpCodes.Ret);

@@ -681,7 +681,10 @@ namespace TunnelheimBuildingFix
             }
             catch (Exception exception)
             {
-                Stop("Ultra Lazy failed: " + exception.GetBaseException().Message);
+                string failure = "Ultra Lazy failed: " + exception.GetBaseException().Message;
+                Stop(failure);
+                // Without a job, Stop resets with its own text, so the cause is shown and logged here.
+                if (job == null) { Status = failure; log.LogWarning(failure); }
             }
         }
 

@@ -245,6 +245,7 @@ namespace TunnelheimBuildingFix
                return;
             }
          }
+         catch (UltraLazyTerrainUnavailableException e) { Pause(e.Message); }
          catch (Exception e) { Fault(e.GetBaseException().Message); }
       }
    }

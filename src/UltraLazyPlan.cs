@@ -89,7 +89,7 @@ namespace TunnelheimBuildingFix
             if (!RouteMath.Finite(original) || !RouteMath.Finite(height) ||
                 System.Math.Abs(height-RouteMath.Target(original,best,Surface.Settings,Surface.Sea))>1E-7)
                throw new ArgumentException("Invalid guide sample.");
-            // Samples within half the bottom width plus the bank run, with 0.25 of slack, become
+            // Samples at least 0.25 inside half the bottom width plus the bank run become
             // candidates; the negated comparison also leaves out a NaN distance.
             if (!(best+0.25>Surface.Settings.BottomWidth*0.5+Surface.Settings.BankRun))
             {

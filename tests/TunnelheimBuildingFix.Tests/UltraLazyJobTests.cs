@@ -21,7 +21,8 @@ public class UltraLazyJobTests
         public bool FreeNoDropsPolicy => Free;
         public UltraLazyContext Context() => Live;
         public double Seconds => Now;
-        public double ReadSurface(RoutePoint p) => Ground.TryGetValue((p.X, p.Z), out var h) ? h : 34;
+        public bool Unloaded;
+        public double ReadSurface(RoutePoint p) => Unloaded ? throw new UltraLazyTerrainUnavailableException("Next work terrain is unavailable.") : Ground.TryGetValue((p.X, p.Z), out var h) ? h : 34;
         public string CheckCut(UltraLazyCut cut) { Probed++; return Rejection; }
         public UltraLazyApplyResult ApplyFreeCut(UltraLazyCut cut, out string reason) { reason = "ok"; Applied++; Ground[(cut.Point.X, cut.Point.Z)] = cut.Y - cut.Radius; return UltraLazyApplyResult.Accepted; }
         public UltraLazyReceipt VerifySaved(UltraLazyCut cut) => Receipt;
@@ -99,6 +100,13 @@ public class UltraLazyJobTests
         Assert.Equal(UltraLazyState.Running, job.State);
         Tick(job, e);
         Assert.Equal(1, e.Applied);
+        // Terrain unloaded after the save: paused for a retry, not faulted.
+        e.Unloaded = true;
+        Tick(job, e);
+        Assert.Equal(UltraLazyState.Paused, job.State);
+        Assert.StartsWith("Next work terrain is unavailable.", job.Reason);
+        e.Unloaded = false;
+        Assert.True(job.Continue(out _));
     }
 
     [Fact]
