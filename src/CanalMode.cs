@@ -19,7 +19,7 @@ namespace TunnelheimBuildingFix
         private static BaseUnityPlugin owner, upstream;
         private static Type world, opType, chunk;
         private static MethodInfo shaped, makeCarve, seed, known, column, primary, typing, modifier;
-        private static FieldInfo registry, square, straight, key, undoKey, straightKey;
+        private static FieldInfo registry, square, straight, squareKey, undoKey, straightKey;
         private static ConfigEntry<bool> featureEnabled;
         private static ConfigEntry<float> cutSize;
         private static bool selected;
@@ -79,7 +79,7 @@ namespace TunnelheimBuildingFix
             square = NeedField(world, "SquareDig", typeof(bool));
             straight = NeedField(world, "DigStraight", typeof(bool));
             Type upType = tunnel.GetType();
-            key = NeedField(upType, "_squareDigKey", typeof(ConfigEntry<KeyCode>));
+            squareKey = NeedField(upType, "_squareDigKey", typeof(ConfigEntry<KeyCode>));
             undoKey = NeedField(upType, "_undoKey", typeof(ConfigEntry<KeyCode>));
             straightKey = NeedField(upType, "_digStraightKey", typeof(ConfigEntry<KeyCode>));
             typing = Need(upType, "IsTyping", Type.EmptyTypes);
@@ -132,10 +132,10 @@ namespace TunnelheimBuildingFix
             if (!featureEnabled.Value || Player.m_localPlayer == null || (bool)typing.Invoke(null, null) || (bool)modifier.Invoke(null, null)) return;
             // A press combined with undo or straight in the same frame is left to the upstream
             // handler.
-            if (Key(key) == KeyCode.None || !ZInput.GetKeyDown(Key(key), false) || ZInput.GetKeyDown(Key(undoKey), false) ||
+            if (Key(squareKey) == KeyCode.None || !ZInput.GetKeyDown(Key(squareKey), false) || ZInput.GetKeyDown(Key(undoKey), false) ||
                 ZInput.GetKeyDown(Key(straightKey), false)) return;
             // One Mode key cycles Round -> Square -> Canal.
-            if (owner.Config.Bind("Excavation", "ToggleKey", new KeyboardShortcut(KeyCode.F4), null).Value.MainKey == Key(key))
+            if (owner.Config.Bind("Excavation", "ToggleKey", new KeyboardShortcut(KeyCode.F4), null).Value.MainKey == Key(squareKey))
             { selected = false; RoutePlanner.Close(); Warn("Canal shape key conflicts with excavation toggle."); return; }
             // Mode is read before the upstream Update runs, since that Update may itself flip
             // SquareDig on this key.
@@ -216,11 +216,11 @@ namespace TunnelheimBuildingFix
                 // The strike must be within 1.1 m of the highest surface above it, so cuts start
                 // from the top only.
                 if (Mathf.Abs(exposed - point.y) > 1.1f) throw new Exception("Canal cuts start at the upper surface; use Round or Square underground.");
-                double cx, floor;
-                if (!route.TryCut(point.x, point.z, exposed, CutSize, out cx, out floor)) throw new Exception("Bank target reached, or outside confirmed guide.");
-                var center = new Vector3(point.x, (float)cx, point.z);
+                double centerY, radius;
+                if (!route.TryCut(point.x, point.z, exposed, CutSize, out centerY, out radius)) throw new Exception("Bank target reached, or outside confirmed guide.");
+                var center = new Vector3(point.x, (float)centerY, point.z);
                 // Checks use a margin one metre wider than the sphere radius.
-                float r = (float)floor, extent = r + 1f;
+                float r = (float)radius, extent = r + 1f;
                 foreach (Location loc in (System.Collections.Generic.IEnumerable<Location>)locations.GetValue(null))
                     if (loc != null && loc.m_noBuild && loc.IsInside(center, extent, true)) throw new Exception("Canal cut overlaps a protected location.");
                 // Samples a 0.5 m grid over the square around the sphere; the +0.01 keeps the far

@@ -37,7 +37,7 @@ internal static class CanalUi
     private static Texture2D Texture(Color fill, Color border)
     {
         var result = new Texture2D(16,16,TextureFormat.RGBA32,false){name="Companion UI",hideFlags=HideFlags.HideAndDontSave,filterMode=FilterMode.Point};
-        for(var x=0;x<16;x++)for(var y=0;y<16;y++){var edge=x<1||y<1||x>14||y>14;var segment=(x*7+y*3)%5*.002f;result.SetPixel(x,y,edge?border:new Color(fill.r+segment,fill.g+segment,fill.b+segment,fill.a));}
+        for(var x=0;x<16;x++)for(var y=0;y<16;y++){var edge=x<1||y<1||x>14||y>14;var offset=(x*7+y*3)%5*.002f;result.SetPixel(x,y,edge?border:new Color(fill.r+offset,fill.g+offset,fill.b+offset,fill.a));}
         result.Apply();textures.Add(result);return result;
     }
     /// <summary>
@@ -184,9 +184,9 @@ internal static class CanalUi
             finally{GUI.color=color;}
         }
         // Wider padding on wide buttons keeps the text clear of the drawn end caps.
-        var content_style=new GUIStyle(style){padding=rect.width>=180f?new RectOffset(36,36,4,4):new RectOffset(6,6,4,4)};
+        var contentStyle=new GUIStyle(style){padding=rect.width>=180f?new RectOffset(36,36,4,4):new RectOffset(6,6,4,4)};
         // The click is still detected by GUI.Button over the same rect the art was drawn into.
-        return GUI.Button(rect,content,content_style);
+        return GUI.Button(rect,content,contentStyle);
     }
     internal static float Slider(float value,float min,float max,params GUILayoutOption[] options)
     {

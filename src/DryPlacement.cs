@@ -72,10 +72,10 @@ internal static class DryPlacement
             {
                 // Push the player as the extra trailing argument and move the
                 // call's labels and blocks onto the inserted instruction.
-                var preserveOriginDirection=new CodeInstruction(OpCodes.Ldarg_0);
-                preserveOriginDirection.labels.AddRange(i.labels);i.labels.Clear();
-                preserveOriginDirection.blocks.AddRange(i.blocks);i.blocks.Clear();
-                yield return preserveOriginDirection;
+                var pushPlayer=new CodeInstruction(OpCodes.Ldarg_0);
+                pushPlayer.labels.AddRange(i.labels);i.labels.Clear();
+                pushPlayer.blocks.AddRange(i.blocks);i.blocks.Clear();
+                yield return pushPlayer;
                 i.operand=AccessTools.Method(typeof(DryPlacement),nameof(Cast));
             }
             yield return i;

@@ -71,17 +71,17 @@ namespace TunnelheimBuildingFix
                 string equivalent = name == "AddEarth" ? "raise_v2" : name == "SmoothSurface" ? "mud_road_v2" : name;
                 if (!db.TryGetTerrainOp(equivalent.GetStableHashCode(), out var op)) throw new Exception("Unknown native hoe action " + equivalent);
                 // Unique reversible 0.5 action identifier, independent of Tunnelheim prefix details.
-                int a = ("local.tunnelheim.nativehoe.0.5/" + name).GetStableHashCode();
+                int alias = ("local.tunnelheim.nativehoe.0.5/" + name).GetStableHashCode();
                 // An alias must never resolve as a real terrain op or repeat another alias, or
                 // Deserialize could not tell the two apart.
-                if (db.TryGetTerrainOp(a, out _) || aliases.ContainsKey(a)) throw new Exception("Hoe request identifier collision");
-                var accepted_copy = new TerrainOp.Settings();
+                if (db.TryGetTerrainOp(alias, out _) || aliases.ContainsKey(alias)) throw new Exception("Hoe request identifier collision");
+                var acceptedCopy = new TerrainOp.Settings();
                 // Field-by-field copy gives a distinct Settings instance with the native values,
                 // so the accepted set can recognise it by reference apart from the native prefab
                 // settings.
-                foreach (FieldInfo f in typeof(TerrainOp.Settings).GetFields(BindingFlags.Public | BindingFlags.Instance)) f.SetValue(accepted_copy, f.GetValue(op.m_settings));
-                var info = new ActionInfo { Name = name, Alias = a, Native = op.m_settings, Accepted = accepted_copy };
-                actions.Add(name, info); aliases.Add(a, info); accepted.Add(accepted_copy);
+                foreach (FieldInfo f in typeof(TerrainOp.Settings).GetFields(BindingFlags.Public | BindingFlags.Instance)) f.SetValue(acceptedCopy, f.GetValue(op.m_settings));
+                var info = new ActionInfo { Name = name, Alias = alias, Native = op.m_settings, Accepted = acceptedCopy };
+                actions.Add(name, info); aliases.Add(alias, info); accepted.Add(acceptedCopy);
             }
         }
 

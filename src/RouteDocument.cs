@@ -165,7 +165,7 @@ public static class RouteGuideStore
         string temporary=path+".tmp";File.WriteAllBytes(temporary,data);
         // When the Int32 at byte offset 4 is 2 in the new data and 1 in the existing file, the
         // existing file is copied once. An existing copy is never overwritten.
-        if(HasFile(path)){byte[] previousBytes=File.ReadAllBytes(path);string migrationBace=path+".v1-before-rounded";if(data.Length>8&&BitConverter.ToInt32(data,4)==2&&previousBytes.Length>8&&BitConverter.ToInt32(previousBytes,4)==1&&!File.Exists(migrationBace))File.Copy(path,migrationBace);File.Replace(temporary,path,path+".previous");} else File.Move(temporary,path);
+        if(HasFile(path)){byte[] previousBytes=File.ReadAllBytes(path);string migrationBackup=path+".v1-before-rounded";if(data.Length>8&&BitConverter.ToInt32(data,4)==2&&previousBytes.Length>8&&BitConverter.ToInt32(previousBytes,4)==1&&!File.Exists(migrationBackup))File.Copy(path,migrationBackup);File.Replace(temporary,path,path+".previous");} else File.Move(temporary,path);
     }
     public static RouteSurface Load(string root,string identity)
     {

@@ -277,7 +277,7 @@ internal sealed class RoutePlanner : MonoBehaviour
         bool wasPlacing = placement.Active;
         // The held state of the toggle key is passed only when a toggle key is configured. Capture
         // is ticked as not visible during placement so it stays off.
-        bool modal = !Modal && Input.GetKey(interactKey.Value); capture.Tick(Visible && !placement.Active, Application.isFocused, OtherUi, Modal, modal, Input.GetMouseButton(0) || Input.GetMouseButton(1) || Input.GetMouseButton(2));
+        bool held = !Modal && Input.GetKey(interactKey.Value); capture.Tick(Visible && !placement.Active, Application.isFocused, OtherUi, Modal, held, Input.GetMouseButton(0) || Input.GetMouseButton(1) || Input.GetMouseButton(2));
         if (wasPlacing) UpdatePlacement();
         else if (open && Input.GetKeyDown(KeyCode.Escape)) Close();
         // The job key joins identity with the local player object's instance ID, which is 0 when
@@ -313,7 +313,7 @@ internal sealed class RoutePlanner : MonoBehaviour
             // Records hot control before the window runs. A control is treated as owned only if
             // the window grabbed it during this event, so it can be released later when capture
             // drops.
-            int patchHotControl = GUIUtility.hotControl;
+            int hotControlBefore = GUIUtility.hotControl;
             try
             {
                 bool capturing = capture.Capturing;
@@ -355,7 +355,7 @@ internal sealed class RoutePlanner : MonoBehaviour
             }
             finally
             {
-                if (capture.Capturing && patchHotControl == 0 && GUIUtility.hotControl != 0) ownedHotControl = GUIUtility.hotControl;
+                if (capture.Capturing && hotControlBefore == 0 && GUIUtility.hotControl != 0) ownedHotControl = GUIUtility.hotControl;
                 if (GUIUtility.hotControl == 0) ownedHotControl = 0;
                 GUI.enabled = wasEnabled;
             }
@@ -531,7 +531,7 @@ internal sealed class RoutePlanner : MonoBehaviour
             if (shown == null && draft.Points.Length < 2) return;
             RoutePoint[] path = shown != null ? shown.Path : RouteMath.Compile(draft.Points, draft.Settings.CornerRadius);
             RouteSettings settings = shown != null ? shown.Settings : draft.Settings;
-            int index = ultra.TryWorkMarker(out Vector3 preflightMarker) ? 3 : 0; foreach (double offset in new[] { 0, -settings.BottomWidth / 2, settings.BottomWidth / 2, -settings.BottomWidth / 2 - settings.BankRun, settings.BottomWidth / 2 + settings.BankRun })
+            int index = ultra.TryWorkMarker(out _) ? 3 : 0; foreach (double offset in new[] { 0, -settings.BottomWidth / 2, settings.BottomWidth / 2, -settings.BottomWidth / 2 - settings.BankRun, settings.BottomWidth / 2 + settings.BankRun })
             {
                 List<Vector3> offsetPoints = new(); for (int i = 0; i < path.Length; i++)
                 {

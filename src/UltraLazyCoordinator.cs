@@ -212,17 +212,17 @@ namespace TunnelheimBuildingFix {
           throw new Exception("Control context no longer permits execution.");
         // The author is stamped before carving, so the saved operation carries the local player's
         // ID.
-        var vector=make.Invoke(null,new object[]{new Vector3((float)cut.Point.X,(float)cut.Y,(float)cut.Point.Z),(float)cut.Radius});author.SetValue(vector,player.GetPlayerID());
+        var op=make.Invoke(null,new object[]{new Vector3((float)cut.Point.X,(float)cut.Y,(float)cut.Point.Z),(float)cut.Radius});author.SetValue(op,player.GetPlayerID());
         var changed=new HashSet<Vector2Int>();native=true;
-        if(!(bool)carve.Invoke(null,new object[]{vector,changed,null})){reason="Native carve reported no density change.";return UltraLazyApplyResult.NoDensityChange;}
+        if(!(bool)carve.Invoke(null,new object[]{op,changed,null})){reason="Native carve reported no density change.";return UltraLazyApplyResult.NoDensityChange;}
         if(changed.Count==0||changed.Count>4)throw new Exception("Unexpected native changed-column set.");receipts.Clear();var preflight=new HashSet<Vector2Int>(Columns(cut));
         // A newly created record must be the one the primary lookup returns, so that receipts
         // track the same object.
         foreach(var c in changed){if(!preflight.Contains(c))throw new Exception("Native changed column escaped preflight footprint.");var record=primary.Invoke(null,new object[]{c});if(record==null){var created=create.Invoke(null,new object[]{c});record=primary.Invoke(null,new object[]{c});if(!ReferenceEquals(created,record))throw new Exception("New record did not become the expected primary record.");}CheckRecord(record);receipts.Add(c,record);}
         // submitted is set before saving so that VerifySaved can find this exact operation in the
         // saved data.
-        submitted=vector;foreach(var c in changed)save.Invoke(null,new object[]{c,vector});
-        var submittedChanges=(System.Collections.IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(operation));submittedChanges.Add(vector);
+        submitted=op;foreach(var c in changed)save.Invoke(null,new object[]{c,op});
+        var submittedChanges=(System.Collections.IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(operation));submittedChanges.Add(op);
         // The undo entry covers only this single cut.
         undo.Invoke(null,new object[]{player,submittedChanges,changed,"one Ultra Lazy cut (not the whole route)"});
         reason="Free native cut submitted; awaiting local saved-record and mesh verification.";return UltraLazyApplyResult.Accepted;

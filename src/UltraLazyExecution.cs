@@ -219,22 +219,22 @@ namespace TunnelheimBuildingFix
                // Overlapping scenery is removed and verified before the cut is applied.
                if (executor is IUltraLazySceneryExecutor scenery)
                {
-                  string cleared;
-                  UltraLazySceneryResult removal=scenery.PrepareScenery(cut,out cleared);
+                  string sceneryReason;
+                  UltraLazySceneryResult removal=scenery.PrepareScenery(cut,out sceneryReason);
                   if (!CheckContext()) return;
-                  if (removal==UltraLazySceneryResult.Rejected) { Pause(cleared);return; }
+                  if (removal==UltraLazySceneryResult.Rejected) { Pause(sceneryReason);return; }
                   if (removal==UltraLazySceneryResult.Submitted)
-                  { UnverifiedScenery=true;State=UltraLazyState.WaitingForScenery;Reason=cleared;next=executor.Seconds+Interval;receiptDeadline=executor.Seconds+ReceiptTimeout;return; }
-                  if (removal!=UltraLazySceneryResult.None) { UnverifiedScenery=true;Fault(cleared);return; }
+                  { UnverifiedScenery=true;State=UltraLazyState.WaitingForScenery;Reason=sceneryReason;next=executor.Seconds+Interval;receiptDeadline=executor.Seconds+ReceiptTimeout;return; }
+                  if (removal!=UltraLazySceneryResult.None) { UnverifiedScenery=true;Fault(sceneryReason);return; }
                }
                // Marked unverified before the apply call, so an exception thrown from it leaves
                // the cut recorded as uncertain.
                pending=cut;UnverifiedCut=true;
-               string free;
-               UltraLazyApplyResult result=executor.ApplyFreeCut(cut,out free);
-               if (result==UltraLazyApplyResult.Uncertain) { Fault(free);return; }
+               string applyReason;
+               UltraLazyApplyResult result=executor.ApplyFreeCut(cut,out applyReason);
+               if (result==UltraLazyApplyResult.Uncertain) { Fault(applyReason);return; }
                if (result==UltraLazyApplyResult.NoDensityChange) { UnverifiedCut=false;ResidualNodes++;AdvanceNode();next=executor.Seconds+Interval;Reason="Native cut made no density change; sample deferred to manual review.";return; }
-               if (result==UltraLazyApplyResult.RejectedBeforeMutation) { UnverifiedCut=false;Pause(free);return; }
+               if (result==UltraLazyApplyResult.RejectedBeforeMutation) { UnverifiedCut=false;Pause(applyReason);return; }
                if (result!=UltraLazyApplyResult.Accepted) { Fault("Unknown operation result.");return; }
                AcceptedCuts++;nodeCuts++;pending=cut;UnverifiedCut=true;next=executor.Seconds+Interval;
                receiptDeadline=executor.Seconds+ReceiptTimeout;
