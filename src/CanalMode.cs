@@ -42,7 +42,7 @@ namespace TunnelheimBuildingFix
                 // A non-finite stored value falls back to the default, and any other value is
                 // clamped into 0.25 to 3 instead of throwing.
                 float v = cutSize.Value;
-                if (float.IsNaN(v) || float.IsInfinity(v)) return 0.75f;
+                if (float.IsNaN(v) || float.IsInfinity(v)) return (float)CanalCutLimits.Default;
                 return Mathf.Clamp(v, (float)CanalCutLimits.Minimum, (float)CanalCutLimits.Maximum);
             }
             set

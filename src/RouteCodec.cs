@@ -10,7 +10,7 @@ namespace TunnelheimBuildingFix;
 /// </summary>
 public static class RouteCodec
 {
-    private const int Magic=1195591764;
+    private const int Magic=0x47434854;
     /// <summary>
     /// A CornerRadius of -1 writes format 1 with no radius field. Any other radius writes format 2
     /// with the radius.

@@ -66,7 +66,7 @@ public sealed class RouteSurface
         }
         return worst;
     }
-    public bool TryCut(double x,double z,double exposed,out double centerY,out double radius){return TryCut(x,z,exposed,0.75,out centerY,out radius);}
+    public bool TryCut(double x,double z,double exposed,out double centerY,out double radius){return TryCut(x,z,exposed,CanalCutLimits.Default,out centerY,out radius);}
     public bool TryCut(double x,double z,double exposed,double size,out double centerY,out double radius)
     {
         CanalCutLimits.Validate(size);centerY=radius=0;if(!RouteMath.Finite(exposed))return false;

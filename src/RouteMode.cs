@@ -77,8 +77,8 @@ namespace TunnelheimBuildingFix
         public UltraLazyJob Confirm(
             IUltraLazyExecutor executor,
             double now,
-            int maxCuts = 20000,
-            int maxNodeCuts = 256)
+            int maxCuts = UltraLazyJob.MaxCutsPerJob,
+            int maxNodeCuts = UltraLazyJob.MaxCutsPerNode)
         {
             UltraLazyPlan p = plan;
             UltraLazyContext c = context;
@@ -99,9 +99,9 @@ namespace TunnelheimBuildingFix
 
             // Budgets must lie within 1..20000 cuts and 1..256 cuts per node.
             if (maxCuts < 1 ||
-                maxCuts > 20000 ||
+                maxCuts > UltraLazyJob.MaxCutsPerJob ||
                 maxNodeCuts < 1 ||
-                maxNodeCuts > 256)
+                maxNodeCuts > UltraLazyJob.MaxCutsPerNode)
             {
                 throw new ArgumentOutOfRangeException(
                     "Operation budget cannot exceed hard ceiling.");

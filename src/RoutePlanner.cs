@@ -416,7 +416,7 @@ internal sealed class RoutePlanner : MonoBehaviour
         CanalUi.Section("EXCAVATION SIZE");
         float current = CanalMode.CutSize; GUILayout.Label("Canal cut size: " + current.ToString("F2") + " m radius/depth cap");
         // Snaps to quarter metres: 1.37 becomes 5.48, rounds to 5, and gives 1.25.
-        float next = (float)(Math.Round(CanalUi.Slider(current, .25f, 3) * 4) / 4);
+        float next = (float)(Math.Round(CanalUi.Slider(current, (float)CanalCutLimits.Minimum, (float)CanalCutLimits.Maximum) * 4) / 4);
         GUILayout.BeginHorizontal();
         if (CanalUi.Button("Fine 0.25")) next = .25f;
         if (CanalUi.Button("Original 0.75")) next = .75f;

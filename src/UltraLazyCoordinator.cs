@@ -21,7 +21,7 @@ namespace TunnelheimBuildingFix {
       if(s==null||s.Path==null||s.Path.Length<2||s.Settings==null) return "Confirmed guide unavailable.";
       foreach(double x in new[]{cut.Point.X,cut.Point.Z,cut.Before,cut.Y,cut.Radius}) if(!RouteMath.Finite(x)) return "Invalid active cut.";
       // Sections are 4 m of path each. A 10 m path allows sections 0 to 2.
-      if(cut.Radius<.25||cut.Radius>6||cut.Section<0||cut.Section>=Math.Ceiling(TotalLength(s.Path)/4)||cut.Node<0) return "Invalid active cut.";
+      if(cut.Radius<.25||cut.Radius>6||cut.Section<0||cut.Section>=Math.Ceiling(TotalLength(s.Path)/UltraLazyPlan.SectionLength)||cut.Node<0) return "Invalid active cut.";
       if(!o.Ready||!o.LocalOwner) return "Object not loaded or locally owned; no ownership claim.";
       if(o.Protected||o.PlayerAsset||o.Ore||o.Creature||o.Structure||o.Ship||o.Dungeon||o.Unknown) return "Protected or unsupported object.";
       if(!o.AuditedComponents||(!o.ProvenNatural&&!o.TreeOriginApproved)) return "Natural origin/component safety unproven; planted trees and stored logs cannot be inferred from prefab names.";

@@ -46,7 +46,7 @@ namespace TunnelheimBuildingFix
             get
             {
                 return autoRadius == null
-                    ? 6.0
+                    ? UltraLazyGeometry.Default
                     : autoRadius.Value;
             }
         }
@@ -59,10 +59,10 @@ namespace TunnelheimBuildingFix
             autoRadius = plugin.Config.Bind(
                 "Ultra Lazy",
                 "MaxAutoCutRadius",
-                6.0,
+                UltraLazyGeometry.Default,
                 new ConfigDescription(
                     "Ultra Lazy only. Maximum radius in metres; exact target/envelope clips it. Manual Canal cut size is unchanged.",
-                    new AcceptableValueRange<double>(0.75, 6)));
+                    new AcceptableValueRange<double>(UltraLazyGeometry.Minimum, UltraLazyGeometry.Maximum)));
         }
 
         internal static void DrawSettings()
@@ -77,8 +77,8 @@ namespace TunnelheimBuildingFix
             autoRadius.Value = Math.Round(
                 CanalUi.Slider(
                     (float)CutSize,
-                    0.75f,
-                    6f) * 4.0) / 4.0;
+                    (float)UltraLazyGeometry.Minimum,
+                    (float)UltraLazyGeometry.Maximum) * 4.0) / 4.0;
         }
 
         public string Status { get; private set; } = "";
