@@ -160,7 +160,7 @@ namespace TunnelheimBuildingFix
 
         private static bool LocalCanal(Character a)
         {
-            return featureEnabled.Value && selected && ExcavationMode.Enabled && Player.m_localPlayer != null && a == (Character)Player.m_localPlayer;
+            return featureEnabled.Value && selected && ExcavationMode.Enabled && Player.m_localPlayer != null && a == Player.m_localPlayer;
         }
 
         internal static bool TerrainCollider(Collider c)

@@ -171,7 +171,7 @@ internal static class CanalUi
             try
             {
                 // Danger tints the shared button art terracotta while enabled.
-                if(Event.current.type==EventType.Repaint&&role==ROLE_DANGER&&GUI.enabled)GUI.color=new Color(1f,.63f,.52f,1f);
+                if(role==ROLE_DANGER&&GUI.enabled)GUI.color=new Color(1f,.63f,.52f,1f);
                 GUI.DrawTexture(rect,Art("button-"+image+"-center"),ScaleMode.StretchToFill,true);
                 // Draw the ends once at their authored native width on wide
                 // buttons; the stretched center fills the rest.

@@ -107,7 +107,7 @@ internal static partial class NativeSurfaceSync
             }
             // Ops are applied locally and then sent through the record captured for the same
             // column. A column missing from Records throws and marks the sync failed.
-            foreach(var kv in batches){foreach(var op in (IList)kv.Value)apply.Invoke(null,[op,kv.Key]);object record=__state.Records[kv.Key];Need(record.GetType(),"SendOps",typeof(List<>).MakeGenericType(opType!)).Invoke(record,[kv.Value]);}
+            foreach(var kv in batches){foreach(var op in kv.Value)apply.Invoke(null,[op,kv.Key]);object record=__state.Records[kv.Key];Need(record.GetType(),"SendOps",typeof(List<>).MakeGenericType(opType!)).Invoke(record,[kv.Value]);}
         }catch(Exception ex){failed=true;Log.LogError("EXPERIMENT FAILED after native edit; preserve checkpoint and stop testing: "+ex);throw;}
         finally{end.Invoke(null,null);}Log.LogInfo("ACCEPTED native surface hmap="+__state.Hmap.transform.position+" records="+ops+" columns="+batches.Count+"; existing upstream replay/snapshot format");
     }

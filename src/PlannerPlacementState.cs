@@ -35,7 +35,7 @@ internal sealed class PlannerPlacementState
     {
         try
         {
-            if(AtLimit(draft.Points))return $"Guide limit reached; finish this guide or plan a continuation.";
+            if(AtLimit(draft.Points))return "Guide limit reached; finish this guide or plan a continuation.";
             if(!RouteMath.Finite(next.X)||!RouteMath.Finite(next.Z))return "Invalid target.";
             RoutePoint[] preview=draft.Points.Concat([next]).ToArray();if(preview.Length>1)RouteMath.Compile(preview,draft.Settings.CornerRadius);
             return "";

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
-#pragma warning disable 436 // Suppress `The type 'X' conflicts with the imported type 'Y'. Using the type defined in this assembly`.
-
 namespace TunnelheimBuildingFix
 {
     public struct UltraLazyCut

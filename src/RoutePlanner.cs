@@ -456,7 +456,6 @@ internal sealed class RoutePlanner : MonoBehaviour
         GUILayout.EndScrollView();
         GUILayout.BeginHorizontal();
         if (CanalUi.Button("Add")) BeginPlacement();
-        GUI.enabled = capture.Capturing && !busy && selectedPoint >= 0 && selectedPoint < points.Length;
         GUI.enabled = capture.Capturing && !busy && selectedPoint >= draft.LockedStartCount && selectedPoint < points.Length;
         if (CanalUi.Button("Move")) action = 1;
         // Insert is allowed from the last join-locked point onward, and from index 0 when nothing
