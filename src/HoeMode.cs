@@ -70,7 +70,7 @@ namespace TunnelheimBuildingFix
                 // other action is looked up under its own name.
                 string equivalent = name == "AddEarth" ? "raise_v2" : name == "SmoothSurface" ? "mud_road_v2" : name;
                 if (!db.TryGetTerrainOp(equivalent.GetStableHashCode(), out var op)) throw new Exception("Unknown native hoe action " + equivalent);
-                // Unique reversible 0.5 action identifier, independent of Tunnelheim prefix details.
+                // Unique reversible action identifier, independent of Tunnelheim prefix details.
                 int alias = ("local.tunnelheim.nativehoe.0.5/" + name).GetStableHashCode();
                 // An alias must never resolve as a real terrain op or repeat another alias, or
                 // Deserialize could not tell the two apart.
